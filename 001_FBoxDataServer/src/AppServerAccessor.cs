@@ -181,7 +181,7 @@ namespace FBoxDataServer
                     httpClient.SetBearerToken(_tokenManager.AccessToken);
                     // The client identity header is added only when the client is created, so it
                     // keeps the ClientId that was current at that moment.
-                    httpClient.DefaultRequestHeaders.Add("X-OneBox-Identity", _credentialProvider.GetClientCredential().ClientId);
+                    httpClient.DefaultRequestHeaders.Add(LoginInfo.ClientHead, _credentialProvider.GetClientCredential().ClientId);
 
                     _boxServerClients.Add(httpClientAddr, httpClient);
                 }

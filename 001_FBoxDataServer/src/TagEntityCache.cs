@@ -34,7 +34,7 @@ namespace FBoxDataServer
         public Dictionary<long, IList<TagEntity>> BoxToTagDic;
 
         //模式运作 TagEntityValueCache 需要加锁
-        public Dictionary<uint, BaseCore.Entities.TagEntityValueCache> TagEntityDicValue;
+        public Dictionary<uint, TagEntityValueCache> TagEntityDicValue;
 
         /// <summary>
         /// 单例构造函数——为程序执行期间Cache数据唯一
@@ -54,9 +54,9 @@ namespace FBoxDataServer
 
             TagEntitiyDic = new Dictionary<long, TagEntity>();
             //模式运作 TagEntityValueCache 需要加锁
-            TagEntityDicValue = new Dictionary<uint, BaseCore.Entities.TagEntityValueCache>(); 
+            TagEntityDicValue = new Dictionary<uint, TagEntityValueCache>(); 
 
-            _tagEntityHelper = new DataProcessMethods.TagEntityHelper();
+            _tagEntityHelper = new TagEntityHelper();
 
             // The config value overrides the field default; when the key is absent it is false.
             IsDebugModel = NewLife.Configuration.Config.GetConfig<bool>("IsDebugModel", false);
@@ -70,7 +70,7 @@ namespace FBoxDataServer
         #region  event delegate 
         public event Func<TagEntity, uint> AddTagEventCallBack;
         public event Action<List<TagEntity>> RemoveTagEntityEventCallBack;
-        public event Action<uint, BaseCore.Entities.DataType, object, ushort> UpdateTagValueEventCallBack;
+        public event Action<uint, DataType, object, ushort> UpdateTagValueEventCallBack;
 
         public event Action<IList<Tuple<TagEntity, object, ushort>>> UpdateTagListEventCallBack;
 
@@ -91,11 +91,11 @@ namespace FBoxDataServer
         /// Replaces the whole cached entry for a handler id with a new object, so readers never see
         /// a partly updated entry.
         /// </summary>
-        public void AddOrUpdateTagEntity(uint key, object value, ushort quality, BaseCore.Entities.DataType dataType)
+        public void AddOrUpdateTagEntity(uint key, object value, ushort quality, DataType dataType)
         {
             lock (_tagValueLock)
             {
-                BaseCore.Entities.TagEntityValueCache tagEntityValueCache = new BaseCore.Entities.TagEntityValueCache();
+                TagEntityValueCache tagEntityValueCache = new TagEntityValueCache();
                 tagEntityValueCache.DataType = dataType;
                 tagEntityValueCache.Quality = quality;
                 tagEntityValueCache.Value = value;
@@ -150,7 +150,7 @@ namespace FBoxDataServer
             }
         }
 
-        readonly DataProcessMethods.TagEntityHelper _tagEntityHelper;
+        readonly TagEntityHelper _tagEntityHelper;
         public void PrcessTagList(List<TagEntity> tagEntityList, long boxId)
         {
             lock (_tagDicLock)
@@ -301,7 +301,7 @@ namespace FBoxDataServer
         /// The point lock is held only for each lookup, not while building the list or raising the
         /// event.
         /// </summary>
-        public void UpdateTagValue(int boxSessionId, List<SocketData.BoxMonitorEntity> dList,long boxId)
+        public void UpdateTagValue(int boxSessionId, List<BoxMonitorEntity> dList,long boxId)
         {
             List<Tuple<TagEntity, object, ushort>> list = new List<Tuple<TagEntity, object, ushort>>();
             foreach (var s in dList)
@@ -323,30 +323,30 @@ namespace FBoxDataServer
                     {
                         // Only a normal reading is stored; every other status leaves the stored
                         // value as it was.
-                        case SocketData.DMonStatus.Normal:
+                        case DMonStatus.Normal:
                             quality = QualityRealTimeNormal;
                             value = s.Value;
                             AddOrUpdateTagEntity(tagEntity.HandlerId, value, quality, tagEntity.DataType);
                             break;
-                        case SocketData.DMonStatus.NoValue:
+                        case DMonStatus.NoValue:
                             // A failed reading reports the last stored value with quality 24; if
                             // nothing was ever stored for this handler id the value is null.
                             value = GetTagValue(tagEntity.HandlerId);
                             quality = QualityCommunicationFail;
                             break;
-                        case SocketData.DMonStatus.Timeout:
+                        case DMonStatus.Timeout:
                             value = GetTagValue(tagEntity.HandlerId);
                             quality = QualityCommunicationFail;
                             break;
-                        case SocketData.DMonStatus.SocketError:
+                        case DMonStatus.SocketError:
                             value = GetTagValue(tagEntity.HandlerId);
                             quality = QualityCommunicationFail;
                             break;
-                        case SocketData.DMonStatus.FdsError:
+                        case DMonStatus.FdsError:
                             value = GetTagValue(tagEntity.HandlerId);
                             quality = QualityCommunicationFail;
                             break;
-                        case SocketData.DMonStatus.Unfinished:
+                        case DMonStatus.Unfinished:
                             value = GetTagValue(tagEntity.HandlerId);
                             quality = QualityCommunicationFail;
                             break;

@@ -57,7 +57,7 @@ namespace FBoxDataServer
         /// </summary>
         /// <returns>AccessToken, 如果刷新token和用户名密码登录都失败，会抛出LoginFailedException；
         /// 刷新得到的RefreshToken会通过credentialProvider保存到本地</returns>
-        public string GetToken(string currentToken)
+        public string GetToken(string currentToken = null)
         {
             // A null currentToken means the caller has no token yet, so any cached token is
             // returned without taking the lock; a non-null currentToken is treated as rejected and

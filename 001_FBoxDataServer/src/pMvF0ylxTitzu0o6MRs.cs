@@ -31,7 +31,7 @@ namespace FBoxDataServer
 
 	public enum DataType
 	{
-		Bit,
+		Bool,
 		UInt16,
 		Int16,
 		Bcd16,
@@ -45,13 +45,13 @@ namespace FBoxDataServer
 		Bcd32,
 		Hex32,
 		Binary32,
-		Single,
+		Float,
 		UInt64 = 21,
 		Int64,
 		Bcd64,
 		Hex64,
 		Binary64,
 		Double,
-		String = 30
+		Text = 30
 	}
 }

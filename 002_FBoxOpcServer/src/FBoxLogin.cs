@@ -365,7 +365,7 @@ namespace FBoxOpcServer
             try
             {
                 this.credentialProvider = new DefaultCredentialProvider(this.clientId, this.userNameComboBox.Text, this.passwordTextBox.Text);
-                this.credentialProvider.SetLoginType(LoginType.LogInWithActiveDirectory);
+                this.credentialProvider.SetLoginType(LoginType.UserLogin);
                 this.tokenManager = new TokenManager(this.credentialProvider);
                 this.tokenManager.GetToken(string.Empty);
                 UserInfo userInfo = new UserInfo();

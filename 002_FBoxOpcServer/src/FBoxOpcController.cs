@@ -294,7 +294,7 @@ namespace FBoxOpcServer
                     {
                         Id = t.Tag.MonitorUid,
                         Value = t.Value,
-                        Type = DMonWriteValueType.Current,
+                        Type = DMonWriteValueType.AutoParse,
                         Ct = cts.Token,
                     };
 
@@ -402,7 +402,7 @@ namespace FBoxOpcServer
 
             // Read-only points are refused here. The code is handed back through the ref error
             // argument so the OPC client sees the write fail, and nothing is queued.
-            if (entity.Privilege == DMonPermissionType.R)
+            if (entity.Privilege == DMonPermissionType.Read)
             {
                 OnMessageEvent?.Invoke(null, new CustomerMessage { Message = "测点为只读，不能写入" });
                 error = 0xC0040006;
@@ -831,7 +831,7 @@ namespace FBoxOpcServer
                     {
                         var state = item.NewState;
                         var boxState = dbBox.State;
-                        if ((boxState != BoxConnectionState.Valid && boxState != BoxConnectionState.ConnectionTimeOut) || (item.NewState != BoxConnectionState.Valid && item.NewState != BoxConnectionState.ConnectionTimeOut))
+                        if ((boxState != BoxConnectionState.Connected && boxState != BoxConnectionState.TimedOut) || (item.NewState != BoxConnectionState.Connected && item.NewState != BoxConnectionState.TimedOut))
                         {
                             logManager.WriteLog($"设备{dbBox.BoxNo}更新状态为{GetDescription(state)}");
                             var cachedTag = fBoxCacheManager.GetFBoxEntityByBoxUid(item.BoxUid);
@@ -851,7 +851,7 @@ namespace FBoxOpcServer
                             logManager.WriteLog($"下发设备数据采集指令");
                             // Only a change to Valid asks the server to restart collection on the
                             // box. The trailing 1 is passed to CallServer as given.
-                            if (item.NewState == BoxConnectionState.Valid)
+                            if (item.NewState == BoxConnectionState.Connected)
                             {
                                 var response = accessor.CallServer(boxProcessHelper.StartDmonOnBox,
                                     new StartDmonOnBoxArgs() { BoxId = cachedTag.BoxId }, 1).Result;
@@ -865,7 +865,7 @@ namespace FBoxOpcServer
                         }
                         // Pending and Disabled boxes get their tags marked as disconnected,
                         // whether or not the branch above ran.
-                        if (state == BoxConnectionState.Pending || state == BoxConnectionState.Disabled)
+                        if (state == BoxConnectionState.Undetermined || state == BoxConnectionState.Disconnected)
                         {
                             tagEntityCache.UpdateTagValueBoxDisConnect(item.BoxUid);
                         }
@@ -995,7 +995,7 @@ namespace FBoxOpcServer
             }
         }
 
-        private void SignalRConnected(SignalRState state)
+        private void SignalRConnected(FBoxDataServer.Services.SignalRState state)
         {
             logManager.WriteLog($"信号连接回调:{state}");
         }

@@ -8,7 +8,6 @@ using System.IO;
 using FBoxOpcServer.Opc;
 using System.Threading;
 using NewLife.Security;
-using FBoxOpcServer.DA;
 using FBoxDataServer;
 using System.Linq;
 using System.Text;

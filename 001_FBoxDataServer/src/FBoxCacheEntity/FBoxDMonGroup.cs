@@ -1,4 +1,3 @@
-using FBoxDataServer.Interfaces;
 
 namespace FBoxDataServer.FBoxCacheEntity
 {

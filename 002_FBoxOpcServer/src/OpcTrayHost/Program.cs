@@ -56,8 +56,8 @@ namespace OpcTrayHost
             if (e)
             {
                 int num = 0;
-                string username = this.registryHelper.ReadRegistry("appusername", "admin");
-                string password = this.registryHelper.ReadRegistry("appusername", "password");
+                string username = this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "ncGD2sRuNBYg6Pd0KXl");
+                string password = this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5");
                 this.credentialProvider = new DefaultCredentialProvider(this.clientId, username, password);
                 this.tokenManager = new TokenManager(this.credentialProvider);
                 // At most 8 attempts. Each waits 5000 ms before trying, so a total failure blocks
