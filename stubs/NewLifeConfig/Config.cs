@@ -16,21 +16,27 @@ namespace NewLife.Configuration
 
         public static T GetConfig<T>(string name, T defaultValue)
         {
-            var value = ConfigurationManager.AppSettings[name];
-            if (value == null) return defaultValue;
-            return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(value);
+            var setting = Open().AppSettings.Settings[name];
+            if (setting == null) return defaultValue;
+            return (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(setting.Value);
         }
 
         /// <summary>Stores the value and saves the .config file, so the next read sees it.</summary>
         public static void SetConfig(string name, object value)
         {
-            var map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
-            var config = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
+            var config = Open();
             var settings = config.AppSettings.Settings;
             settings.Remove(name);
             settings.Add(name, Convert.ToString(value));
             config.Save(ConfigurationSaveMode.Modified);
             ConfigurationManager.RefreshSection("appSettings");
+        }
+
+        // Read from the file each time: Mono keeps serving appSettings read before a save.
+        private static System.Configuration.Configuration Open()
+        {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile };
+            return ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None);
         }
     }
 }
