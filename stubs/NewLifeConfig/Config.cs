@@ -29,7 +29,6 @@ namespace NewLife.Configuration
             settings.Remove(name);
             settings.Add(name, Convert.ToString(value));
             config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
         }
 
         // Read from the file each time: Mono keeps serving appSettings read before a save.

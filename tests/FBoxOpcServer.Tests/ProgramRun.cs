@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using FBoxDataServer;
+
+namespace FBoxOpcServer.Tests
+{
+    /// <summary>
+    /// Runs FBoxOpcServer.exe under Mono as its user does, and reads the log it shares with the tests.
+    /// </summary>
+    internal static class ProgramRun
+    {
+        public static string Folder
+        {
+            get { return AppDomain.CurrentDomain.BaseDirectory; }
+        }
+
+        public static Process Start(string argument)
+        {
+            var info = new ProcessStartInfo("mono", "FBoxOpcServer.exe " + argument)
+            {
+                WorkingDirectory = Folder,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        public static void Run(string argument)
+        {
+            using (var process = Start(argument))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.StandardError.ReadToEnd();
+                if (!process.WaitForExit(60000)) process.Kill();
+            }
+        }
+
+        /// <summary>How many lines of today's log hold the text.</summary>
+        public static int LogCount(string text)
+        {
+            var file = Path.Combine(PathManager.LogBaseDir, DateTime.Now.ToString("yyyy_MM_dd") + ".log");
+            if (!File.Exists(file)) return 0;
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+            {
+                return reader.ReadToEnd().Split('\n').Count(line => line.Contains(text));
+            }
+        }
+    }
+}
