@@ -510,7 +510,7 @@ namespace FBoxOpcServer
 
         /// <summary>
         /// Point-loading worker. It runs each time a SignalR server reports it is initialised, and
-        /// only loads the boxes whose SignalRUrl equals that server's address.
+        /// only loads the boxes whose SignalRUrl is one of the addresses initialised since its last pass.
         /// </summary>
         private void ScanTank()
         {
@@ -519,8 +519,10 @@ namespace FBoxOpcServer
                 tankScanEnable.WaitOne();
                 try
                 {
+                    var urls = new List<string>();
+                    while (signalRUrls.TryDequeue(out var url)) urls.Add(url);
                     var fboxEntities =
-                        fBoxCacheManager.FBoxEntitiyList.Where(x => x.SignalRUrl == signalRUrl).ToList();
+                        fBoxCacheManager.FBoxEntitiyList.Where(x => urls.Contains(x.SignalRUrl)).ToList();
 
                     if (fboxEntities.Count > 0)
                     {
@@ -654,7 +656,7 @@ namespace FBoxOpcServer
         private readonly AutoResetEvent workSignal;
         private readonly BoxProcessHelper boxProcessHelper;
         private readonly Dictionary<string, BoxServerAccessor> boxServerAccessorDictionary;
-        private volatile string signalRUrl;
+        private readonly ConcurrentQueue<string> signalRUrls = new ConcurrentQueue<string>();
 
         /// <summary>
         /// Stale updates for the same handle are dropped first, so only the newest value for a tag
@@ -1001,12 +1003,12 @@ namespace FBoxOpcServer
         }
 
         /// <summary>
-        /// Records the address that has just been initialised and wakes ScanTank to load that
-        /// server's boxes.
+        /// Queues the address that has just been initialised and wakes ScanTank to load that
+        /// server's boxes; servers initialised together are all loaded.
         /// </summary>
         private void FboxSignalrUrlUpdateEvent(string str)
         {
-            signalRUrl = str;
+            signalRUrls.Enqueue(str);
             tankScanEnable.Set();
             logManager.WriteLog($"信号服务器{str}初始化完成");
         }

@@ -53,7 +53,7 @@ namespace FBoxOpcServer.Tests
         {
             var end = DateTime.Now.AddSeconds(10);
             string[] tag;
-            while ((tag = Tag(name)) != null && (tag[3] != value || tag[4] != quality) && DateTime.Now < end)
+            while (((tag = Tag(name)) == null || tag[3] != value || tag[4] != quality) && DateTime.Now < end)
             {
                 Thread.Sleep(50);
             }

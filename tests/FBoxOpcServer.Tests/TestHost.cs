@@ -8,10 +8,19 @@ namespace FBoxOpcServer.Tests
     /// <summary>
     /// In the test host's AppDomain (no entry assembly) NewLife.Core asks System.Web whether it runs in
     /// a web application, and under Mono that swaps the configuration system for System.Web's, which
-    /// has none of the program's appSettings. This asks first and puts the client system back.
+    /// has none of the program's appSettings. This asks first and puts the client system back. It also
+    /// starts the cloud stand-in for the test process.
     /// </summary>
     public sealed class TestHost
     {
+        /// <summary>The cloud stand-in, where the program's settings point.</summary>
+        public static readonly CloudServer.Cloud Cloud = new CloudServer.Cloud(5080, System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "cloud.json"));
+
+        static TestHost()
+        {
+            Cloud.Start();
+        }
+
         public TestHost()
         {
             var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
