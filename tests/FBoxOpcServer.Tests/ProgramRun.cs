@@ -29,13 +29,15 @@ namespace FBoxOpcServer.Tests
             return Process.Start(info);
         }
 
-        public static void Run(string argument)
+        /// <summary>Runs the program to its end; answers what it wrote to the terminal.</summary>
+        public static string Run(string argument)
         {
             using (var process = Start(argument))
             {
-                process.StandardOutput.ReadToEnd();
-                process.StandardError.ReadToEnd();
+                var errors = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEnd();
                 if (!process.WaitForExit(60000)) process.Kill();
+                return output + errors.Result;
             }
         }
 
