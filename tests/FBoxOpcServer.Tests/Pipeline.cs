@@ -1,39 +1,72 @@
 using System;
-using System.IO;
-using System.Runtime.InteropServices;
-using FBoxDataServer;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Windows.Forms;
 
 namespace FBoxOpcServer.Tests
 {
     /// <summary>
-    /// The program's pipeline as TrayAppContext starts it after sign-in: one FBoxOpcController for
-    /// the test process, publishing its tags through the OPC runtime stand-in on OpcClient.Port.
+    /// The program as its user starts it: TrayAppContext(false) shows FBoxLogin, where a wrong password
+    /// is tried first, then the data file's user with the password remembered. Its FBoxOpcController
+    /// is the one controller of the test process; its tags are published through the OPC runtime
+    /// stand-in on OpcClient.Port.
     /// </summary>
     internal static class Pipeline
     {
-        private static FBoxOpcController controller;
+        private static object context;
 
-        [DllImport("libdl.so.2")]
-        private static extern IntPtr dlopen(string file, int mode);
+        /// <summary>What the sign-in dialog said on the way, and the tray balloon after it.</summary>
+        public static List<string> SignInMessages { get; private set; }
 
-        public static FBoxOpcController Controller
+        public static string SignInBalloon { get; private set; }
+
+        public static Type TrayAppContextType
+        {
+            get { return typeof(FBoxOpcController).Assembly.GetType("OpcTrayHost.TrayAppContext"); }
+        }
+
+        public static object Context
         {
             get
             {
                 lock (typeof(Pipeline))
                 {
-                    if (controller == null)
+                    if (context == null)
                     {
-                        Environment.SetEnvironmentVariable("WTOPCSVR_PORT", OpcClient.Port.ToString());
-                        // The test host does not look beside the program's assembly for its native library.
-                        dlopen(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libWtOpcSvr.so"), 2 | 0x100);
-                        var provider = new DefaultCredentialProvider("tests", "operator", "secret");
-                        controller = new FBoxOpcController(new TokenManager(provider), provider, "tests");
-                        controller.Start();
+                        var attempt = 0;
+                        var busy = false;
+                        SignInMessages = Ui.Run(() => context = Activator.CreateInstance(TrayAppContextType, new object[] { false }), onForm: form =>
+                        {
+                            if (!(form is FBoxLogin) || busy) return;
+                            busy = true;
+                            attempt++;
+                            Ui.Field<ComboBox>(form, "userNameComboBox").Text = "operator";
+                            Ui.Field<TextBox>(form, "passwordTextBox").Text = attempt == 1 ? "wrong" : "secret";
+                            Ui.Field<CheckBox>(form, "rememberPasswordCheckBox").Checked = true;
+                            Ui.Field<Button>(form, "loginButton").PerformClick();
+                            busy = false;
+                        });
+                        SignInBalloon = Balloon(context);
                     }
-                    return controller;
+                    return context;
                 }
             }
+        }
+
+        public static FBoxOpcController Controller
+        {
+            get { return Ui.Field<FBoxOpcController>(Context, "opcController"); }
+        }
+
+        /// <summary>Runs one of TrayAppContext's event handlers, as its tray icon or menu does.</summary>
+        public static void Handle(object trayContext, string handler)
+        {
+            trayContext.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trayContext, new object[] { null, EventArgs.Empty });
+        }
+
+        public static string Balloon(object trayContext)
+        {
+            return Ui.Field<NotifyIcon>(trayContext, "trayIcon").BalloonTipText;
         }
     }
 }

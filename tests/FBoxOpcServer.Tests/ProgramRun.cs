@@ -26,6 +26,8 @@ namespace FBoxOpcServer.Tests
                 RedirectStandardError = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            // The program's own OPC runtime takes its default port, not the test host's.
+            info.EnvironmentVariables.Remove("WTOPCSVR_PORT");
             return Process.Start(info);
         }
 

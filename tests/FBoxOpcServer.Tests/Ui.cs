@@ -32,7 +32,8 @@ namespace FBoxOpcServer.Tests
                         }
                         else if (onForm != null && form.Modal)
                         {
-                            onForm(form);
+                            // Later, not inside Tick: the timer does not tick again until Tick returns.
+                            form.BeginInvoke(new Action(() => onForm(form)));
                         }
                     }
                 };
