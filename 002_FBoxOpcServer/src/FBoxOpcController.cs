@@ -851,7 +851,7 @@ namespace FBoxOpcServer
                             }
 
                             logManager.WriteLog($"下发设备数据采集指令");
-                            // Only a change to Valid asks the server to restart collection on the
+                            // Only a change to Connected asks the server to restart collection on the
                             // box. The trailing 1 is passed to CallServer as given.
                             if (item.NewState == BoxConnectionState.Connected)
                             {
@@ -865,7 +865,7 @@ namespace FBoxOpcServer
 
                             }
                         }
-                        // Pending and Disabled boxes get their tags marked as disconnected,
+                        // Undetermined and Disconnected boxes get their tags marked as disconnected,
                         // whether or not the branch above ran.
                         if (state == BoxConnectionState.Undetermined || state == BoxConnectionState.Disconnected)
                         {
