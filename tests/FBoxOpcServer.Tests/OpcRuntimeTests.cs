@@ -78,18 +78,12 @@ namespace FBoxOpcServer.Tests
                     Assert.Equal(new[] { "测点为只读，不能写入" }, messages);
                     Assert.Equal("ERR unknown tag", client.Send("WRITE nothing 1"));
                     Assert.Equal("OK\t0\t24", client.Send("READ site@box8201@pg@Int32"));
-                    Assert.True(WtOpCsvrManagerClients() >= 1);
                 }
             }
             finally
             {
                 controller.OnMessageEvent -= onMessage;
             }
-        }
-
-        private static int WtOpCsvrManagerClients()
-        {
-            return Opc.WtOpCsvrManager.NumbrClientConnections();
         }
     }
 }

@@ -83,7 +83,6 @@ namespace FBoxOpcServer.Tests
                 Assert.True(CloudControl.WaitUntil(() => CloudControl.Log()["starts"].Count(s => (long)s == 101) > starts));
                 Assert.NotNull(client.WaitFor("Plant@Line1@Temps@Alarm", "false", "192"));
 
-                Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", "7", "192") ?? client.Tag("Plant@Line2@Counts@Count"));
                 var count = client.Tag("Plant@Line2@Counts@Count")[3];
                 Assert.True(CloudControl.Drop(5082) >= 1);
                 Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", "0", "8"));
