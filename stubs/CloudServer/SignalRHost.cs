@@ -31,8 +31,10 @@ namespace CloudServer
             public DateTime LastSeen = DateTime.UtcNow;
             public readonly BlockingCollection<JObject> Messages = new BlockingCollection<JObject>();
 
-            public void Send(JObject message)
+            /// <summary>Queues a hub method call for the client.</summary>
+            public void Invoke(string hub, string method, JArray args)
             {
+                var message = new JObject { ["M"] = new JArray(new JObject { ["H"] = hub, ["M"] = method, ["A"] = args }) };
                 lock (this) message["C"] = (++MessageId).ToString();
                 Messages.Add(message);
             }
@@ -49,7 +51,7 @@ namespace CloudServer
             var targets = Live(port).Where(c => c.Hubs.Contains(hub, StringComparer.OrdinalIgnoreCase)).ToList();
             foreach (var connection in targets)
             {
-                connection.Send(new JObject { ["M"] = new JArray(new JObject { ["H"] = hub, ["M"] = method, ["A"] = args }) });
+                connection.Invoke(hub, method, args);
             }
             return targets.Count;
         }
@@ -118,7 +120,7 @@ namespace CloudServer
             else if (action == "start")
             {
                 Cloud.Reply(context, 200, new { Response = "started" });
-                foreach (var hub in found.Hubs) found.Send(new JObject { ["M"] = new JArray(new JObject { ["H"] = hub, ["M"] = "ServerInitialize", ["A"] = new JArray() }) });
+                foreach (var hub in found.Hubs) found.Invoke(hub, "ServerInitialize", new JArray());
             }
             else if (action == "abort")
             {
