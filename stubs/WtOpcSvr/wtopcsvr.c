@@ -6,7 +6,7 @@
  *   READ <name>            OK <value> <quality>   (calls the device-read callback first, when enabled)
  *   WRITE <name> <value>   OK 0x<code>, the result code the write callback left (0 is success)
  * Fields are split at a tab when the line has one, else at spaces. Each open connection counts as a client.
- * Like the real runtime without a valid authorization, it serves clients for 30 minutes after
+ * Like the real runtime without a valid authorization, it serves clients for 30 minutes (steady clock) after
  * InitWTOPCsvr: Deactivate30MinTimer always refuses.
  */
 #include <arpa/inet.h>
@@ -253,13 +253,21 @@ static void stop_serving(void)
     pthread_mutex_unlock(&lock);
 }
 
+/* Seconds on the steady clock, so setting the system date does not move the 30 minutes. */
+static time_t now(void)
+{
+    struct timespec ts;
+    clock_gettime(CLOCK_MONOTONIC, &ts);
+    return ts.tv_sec;
+}
+
 static void *serve(void *unused)
 {
     static char buffers[MAX_CLIENTS][4096];
     static size_t filled[MAX_CLIENTS];
     (void)unused;
     while (running) {
-        if (time(NULL) - started >= SERVE_SECONDS) { expired = 1; stop_serving(); break; }
+        if (now() - started >= SERVE_SECONDS) { expired = 1; stop_serving(); break; }
         struct pollfd fds[MAX_CLIENTS + 1];
         pthread_mutex_lock(&lock);
         int n = client_count;
@@ -289,7 +297,7 @@ static void *serve(void *unused)
             while ((end = strchr(line, '\n'))) {
                 *end = 0;
                 if (end > line && end[-1] == '\r') end[-1] = 0;
-                if (time(NULL) - started < SERVE_SECONDS) command(fds[i + 1].fd, line);
+                if (now() - started < SERVE_SECONDS) command(fds[i + 1].fd, line);
                 line = end + 1;
             }
             filled[i] = strlen(line);
@@ -320,7 +328,7 @@ int InitWTOPCsvr(const char *clsid, uint32_t rate)
         listener = -1;
         return 0;
     }
-    if (!started) started = time(NULL);
+    if (!started) started = now();
     running = 1;
     pthread_create(&server_thread, NULL, serve, NULL);
     return 1;
