@@ -7,7 +7,7 @@ using FBoxDataServer;
 namespace FBoxOpcServer.Tests
 {
     /// <summary>
-    /// Runs FBoxOpcServer.exe under Mono as its user does, and reads the log it shares with the tests.
+    /// Runs FBoxOpcServer3.exe under Mono as its user does, and reads the log it shares with the tests.
     /// </summary>
     internal static class ProgramRun
     {
@@ -18,7 +18,7 @@ namespace FBoxOpcServer.Tests
 
         public static Process Start(string argument)
         {
-            var info = new ProcessStartInfo("mono", "FBoxOpcServer.exe " + argument)
+            var info = new ProcessStartInfo("mono", "FBoxOpcServer3.exe " + argument)
             {
                 WorkingDirectory = Folder,
                 UseShellExecute = false,
