@@ -2,7 +2,8 @@
 // server, the box servers and their SignalR 2 hubs, answering from a data file on 127.0.0.1. It listens on
 // the given port and on every port named in the data file's box server addresses. Control routes let a person
 // or a test push hub messages (POST /control/push {hub, method, args}), end the SignalR connections
-// (POST /control/drop) and list the writes and collection starts received (GET /control/log).
+// (POST /control/drop, refusing new ones for the {"seconds"} of its body) and list the writes and
+// collection starts received (GET /control/log).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -277,7 +278,9 @@ namespace CloudServer
             }
             else if (action == "drop")
             {
-                Reply(context, 200, new { dropped = signalR.Drop(port) });
+                var body = ReadBody(context.Request);
+                var seconds = body.Trim().Length == 0 ? 0 : (double?)JObject.Parse(body)["seconds"] ?? 0;
+                Reply(context, 200, new { dropped = signalR.Drop(port, seconds) });
             }
             else if (action == "log")
             {

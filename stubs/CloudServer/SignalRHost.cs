@@ -21,6 +21,8 @@ namespace CloudServer
         private const int PollSeconds = 10;
         private readonly Func<HttpListenerRequest, bool> isAuthorized;
         private readonly ConcurrentDictionary<string, Connection> connections = new ConcurrentDictionary<string, Connection>();
+        // Ports whose server is away: new connections are refused until the given time.
+        private readonly ConcurrentDictionary<int, DateTime> awayUntil = new ConcurrentDictionary<int, DateTime>();
 
         private sealed class Connection
         {
@@ -56,9 +58,13 @@ namespace CloudServer
             return targets.Count;
         }
 
-        /// <summary>Ends and forgets every connection on the port: their clients fail to reconnect and start anew.</summary>
-        public int Drop(int port)
+        /// <summary>
+        /// Ends and forgets every connection on the port: their clients fail to reconnect and start anew,
+        /// refused for the given seconds as by a server that is away.
+        /// </summary>
+        public int Drop(int port, double awaySeconds)
         {
+            awayUntil[port] = DateTime.UtcNow.AddSeconds(awaySeconds);
             var targets = Live(port).ToList();
             foreach (var connection in targets)
             {
@@ -90,6 +96,12 @@ namespace CloudServer
             var transport = query["transport"];
             if (action == "negotiate")
             {
+                DateTime away;
+                if (awayUntil.TryGetValue(request.Url.Port, out away) && DateTime.UtcNow < away)
+                {
+                    Cloud.Reply(context, 503, new { message = "Server is away" });
+                    return;
+                }
                 var hubs = JArray.Parse(query["connectionData"] ?? "[]").Select(h => (string)(h["name"] ?? h["Name"])).ToArray();
                 var connection = new Connection { Token = Guid.NewGuid().ToString("N"), Port = request.Url.Port, Hubs = hubs };
                 connections[connection.Token] = connection;

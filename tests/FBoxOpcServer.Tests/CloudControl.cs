@@ -29,9 +29,10 @@ namespace FBoxOpcServer.Tests
             while (Push(port, hub, method, args) == 0 && DateTime.Now < end) Thread.Sleep(100);
         }
 
-        public static int Drop(int port)
+        /// <summary>Ends the box server's SignalR connections and refuses new ones for the given seconds.</summary>
+        public static int Drop(int port, int awaySeconds = 0)
         {
-            var reply = Http.PostAsync("http://127.0.0.1:" + port + "/control/drop", new StringContent("")).Result;
+            var reply = Http.PostAsync("http://127.0.0.1:" + port + "/control/drop", new StringContent("{\"seconds\":" + awaySeconds + "}")).Result;
             return (int)JObject.Parse(reply.Content.ReadAsStringAsync().Result)["dropped"];
         }
 

@@ -58,6 +58,7 @@ namespace FBoxOpcServer.Tests
             var box = new BoxServerAccessor(tokens, "http://127.0.0.1:5081/", "tests", new LogManager(), "at-revoked");
             var points = box.CallServer(helper.GetDmonByBoxId, new GetDmonByBoxIdArgs { BoxId = 101 }).Result;
             Assert.Contains("\"uid\":100101", points.Content.ReadAsStringAsync().Result);
+            Assert.NotEqual("at-revoked", tokens.AccessToken);
             Assert.StartsWith("at-", tokens.AccessToken);
 
             tokens.AccessToken = "at-revoked";
@@ -69,7 +70,7 @@ namespace FBoxOpcServer.Tests
             var group = app.CallMainServer((http, args) => http.GetAsync("api/boxs/group/2"), new object[0]).Result;
             Assert.Contains("\"alias\":\"Pump\"", group.Content.ReadAsStringAsync().Result);
             var reply = app.CallBoxServer((http, args) => helper.StartDmonOnBox(http, new StartDmonOnBoxArgs { BoxId = 999 }), new object[] { "http://127.0.0.1:5082/" });
-            Assert.Throws<AggregateException>(() => reply.Result);
+            Assert.Equal("API请求失败！", Assert.Throws<AggregateException>(() => reply.Result).InnerException.Message);
         }
 
         [Fact]

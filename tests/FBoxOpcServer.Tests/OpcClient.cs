@@ -48,13 +48,17 @@ namespace FBoxOpcServer.Tests
             return List().FirstOrDefault(t => t[1] == name);
         }
 
-        /// <summary>Asks until the tag shows the expected value and quality, as the program updates tags on its own thread.</summary>
-        public string[] WaitFor(string name, string value, string quality)
+        /// <summary>
+        /// Asks until the tag shows the expected value and quality, as the program updates tags on its own thread;
+        /// answers that tag, or null when it did not get there in time.
+        /// </summary>
+        public string[] WaitFor(string name, string value, string quality, int seconds = 10)
         {
-            var end = DateTime.Now.AddSeconds(10);
+            var end = DateTime.Now.AddSeconds(seconds);
             string[] tag;
-            while (((tag = Tag(name)) == null || tag[3] != value || tag[4] != quality) && DateTime.Now < end)
+            while ((tag = Tag(name)) == null || tag[3] != value || tag[4] != quality)
             {
+                if (DateTime.Now > end) return null;
                 Thread.Sleep(50);
             }
             return tag;

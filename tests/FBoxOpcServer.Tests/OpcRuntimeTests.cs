@@ -41,14 +41,14 @@ namespace FBoxOpcServer.Tests
 
                 var readings = new[] { "1", "65535", "-2", "7", "-8", "1.5", "9", "-10", "2.25", "abc" };
                 cache.UpdateTagValue(1, points.Select((p, i) => new BoxMonitorEntity { DMonUid = p.MonitorUid, Value = readings[i], Status = DMonStatus.Normal }).ToList(), 8101);
-                Assert.Equal(new[] { "true", "192" }, client.WaitFor("site@box8101@pg@Bool", "true", "192").Skip(3).Take(2));
-                Assert.Equal("abc", client.WaitFor("site@box8101@pg@Text", "abc", "192")[3]);
+                Assert.Equal(new[] { "true", "192" }, client.WaitFor("site@box8101@pg@Bool", "true", "192")?.Skip(3).Take(2));
+                Assert.Equal("abc", client.WaitFor("site@box8101@pg@Text", "abc", "192")?[3]);
                 Assert.Equal("1.5", client.Tag("site@box8101@pg@Float")[3]);
                 Assert.Equal("65535", client.Tag("site@box8101@pg@UInt16")[3]);
 
                 // A failed reading keeps the last value with quality 24.
                 cache.UpdateTagValue(1, new List<BoxMonitorEntity> { new BoxMonitorEntity { DMonUid = 810109, Value = "zzz", Status = DMonStatus.Error } }, 8101);
-                Assert.Equal(new[] { "abc", "24" }, client.WaitFor("site@box8101@pg@Text", "abc", "24").Skip(3).Take(2));
+                Assert.Equal(new[] { "abc", "24" }, client.WaitFor("site@box8101@pg@Text", "abc", "24")?.Skip(3).Take(2));
 
                 cache.PrcessTagList(points.Take(9).ToList(), 8101);
                 Assert.Null(client.Tag("site@box8101@pg@Text"));

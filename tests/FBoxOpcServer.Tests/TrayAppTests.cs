@@ -76,7 +76,7 @@ namespace FBoxOpcServer.Tests
             {
                 Assert.NotNull(client.WaitFor("Plant@Line1@Temps@Alarm", "false", "192"));
                 CloudControl.Push(5081, "BoxServerSignalrHub", "UpdateBoxConnectionState", new object[] { new[] { new { id = 101, state = 3 } } });
-                Assert.Equal("8", client.WaitFor("Plant@Line1@Temps@Alarm", "0", "8")?[4]);
+                Assert.NotNull(client.WaitFor("Plant@Line1@Temps@Alarm", "false", "8"));
 
                 var starts = CloudControl.Log()["starts"].Count(s => (long)s == 101);
                 CloudControl.Push(5081, "BoxServerSignalrHub", "UpdateBoxConnectionState", new object[] { new[] { new { id = 101, state = 1 } } });
@@ -84,9 +84,11 @@ namespace FBoxOpcServer.Tests
                 Assert.NotNull(client.WaitFor("Plant@Line1@Temps@Alarm", "false", "192"));
 
                 var count = client.Tag("Plant@Line2@Counts@Count")[3];
-                Assert.True(CloudControl.Drop(5082) >= 1);
-                Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", "0", "8"));
-                Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", count, "192"));
+                // The client gives up reconnecting after the server's 10 s disconnect timeout; its new connection
+                // is refused while the server is away, and tried again 20 s later.
+                Assert.True(CloudControl.Drop(5082, 15) >= 1);
+                Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", "0", "8", 20));
+                Assert.NotNull(client.WaitFor("Plant@Line2@Counts@Count", count, "192", 40));
             }
         }
 
