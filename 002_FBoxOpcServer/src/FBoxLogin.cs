@@ -253,7 +253,7 @@ namespace FBoxOpcServer
                     {
                         if (this.userNameComboBox.Text != string.Empty && this.userInfos.ContainsKey(this.userNameComboBox.Text))
                         {
-                            this.passwordTextBox.Text = this.userInfos[this.userNameComboBox.Text].Password;
+                            this.passwordTextBox.Text = UserInfo.Unprotect(this.userInfos[this.userNameComboBox.Text].Password);
                         }
                     }
                 }
@@ -261,7 +261,7 @@ namespace FBoxOpcServer
             if (this.userInfos != null && this.userInfos.Any())
             {
                 this.userNameComboBox.Text = this.userInfos.FirstOrDefault().Value.UserName;
-                this.passwordTextBox.Text = this.userInfos.FirstOrDefault().Value.Password;
+                this.passwordTextBox.Text = UserInfo.Unprotect(this.userInfos.FirstOrDefault().Value.Password);
             }
             this.Text = NewLife.Configuration.Config.GetConfig<string>("LoginTitle", "Login");
         }
@@ -290,7 +290,7 @@ namespace FBoxOpcServer
             {
                 if (this.userInfos.ContainsKey(this.userNameComboBox.Text) && this.userInfos[this.userNameComboBox.Text].Password != string.Empty)
                 {
-                    this.passwordTextBox.Text = this.userInfos[this.userNameComboBox.Text].Password;
+                    this.passwordTextBox.Text = UserInfo.Unprotect(this.userInfos[this.userNameComboBox.Text].Password);
                     this.rememberPasswordCheckBox.Checked = true;
                 }
                 else
@@ -319,7 +319,7 @@ namespace FBoxOpcServer
                         if (this.userNameComboBox.Text == string.Empty) { continue; }
                         if (this.userInfos.ContainsKey(this.userNameComboBox.Text) && this.userInfos[this.userNameComboBox.Text].Password != string.Empty)
                         {
-                            this.passwordTextBox.Text = this.userInfos[this.userNameComboBox.Text].Password;
+                            this.passwordTextBox.Text = UserInfo.Unprotect(this.userInfos[this.userNameComboBox.Text].Password);
                             this.rememberPasswordCheckBox.Checked = true;
                         }
                         else
@@ -369,11 +369,11 @@ namespace FBoxOpcServer
                 this.tokenManager = new TokenManager(this.credentialProvider);
                 this.tokenManager.GetToken(string.Empty);
                 UserInfo userInfo = new UserInfo();
-                using (FileStream fileStream = new FileStream(PathManager.UserInfoFile, FileMode.OpenOrCreate))
+                using (FileStream fileStream = new FileStream(PathManager.UserInfoFile, FileMode.Create))
                 {
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
                     userInfo.UserName = this.userNameComboBox.Text;
-                    userInfo.Password = this.rememberPasswordCheckBox.Checked ? this.passwordTextBox.Text.Trim() : string.Empty;
+                    userInfo.Password = this.rememberPasswordCheckBox.Checked ? UserInfo.Protect(this.passwordTextBox.Text.Trim()) : string.Empty;
                     if (this.userInfos.ContainsKey(userInfo.UserName))
                     {
                         this.userInfos.Remove(userInfo.UserName);
@@ -382,7 +382,7 @@ namespace FBoxOpcServer
                     binaryFormatter.Serialize(fileStream, this.userInfos);
                 }
                 this.registerHelper.WriteRegistry((string)"GeMjoE2VJ2mqT8KK2gK", (string)"ncGD2sRuNBYg6Pd0KXl", this.userNameComboBox.Text);
-                this.registerHelper.WriteRegistry((string)"GeMjoE2VJ2mqT8KK2gK", (string)"g68nAteyz9fuid0SaQ5", this.passwordTextBox.Text);
+                this.registerHelper.WriteRegistry((string)"GeMjoE2VJ2mqT8KK2gK", (string)"g68nAteyz9fuid0SaQ5", userInfo.Password);
                 this.LoginStatueEvent?.Invoke(this.tokenManager, this.credentialProvider);
                 this.loggedIn = true;
                 this.DialogResult = DialogResult.OK;

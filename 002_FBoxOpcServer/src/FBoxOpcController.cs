@@ -174,6 +174,8 @@ namespace FBoxOpcServer
 
             semaphoreSlim = new SemaphoreSlim(MaxSemaphoreCount);
             dataValueToOpcKernel = new BlockingCollection<Tuple<uint, DataType, object, ushort>>(MaxQueueSize);
+            // Takes the single-tag updates that TagUpdateEvent queues to the OPC server.
+            new Thread(DealDataValueToOpcKernel) { IsBackground = true }.Start();
         }
 
         public void Start()
@@ -617,10 +619,16 @@ namespace FBoxOpcServer
                                         logManager.WriteLog($"对应的设备不存在");
                                     }
 
-                                    // A non-success status throws here after the not-found log
-                                    // line. The outer catch then ends this pass for all later
-                                    // boxes.
-                                    response.EnsureSuccessStatusCode();
+                                    // A non-success status is logged, and the pass goes on with
+                                    // the next box.
+                                    try
+                                    {
+                                        response.EnsureSuccessStatusCode();
+                                    }
+                                    catch (HttpRequestException e)
+                                    {
+                                        logManager.WriteLog($"数据采集线程发生异常#{e}");
+                                    }
                                 }
                             }
 
@@ -926,11 +934,11 @@ namespace FBoxOpcServer
                     foreach (var registration in boxGroup.BoxRegistrations)
                     {
                         var boxRegId = registration.Id;
-                        var boxUid = registration.Box.Uid;
                         // Boxes without a communication server are skipped, since they have no API
                         // or SignalR address to use.
                         if (registration.Box?.CommServer == null)
                             continue;
+                        var boxUid = registration.Box.Uid;
                         var connectionState = registration.Box.ConnectionState;
 
                         fBoxCacheManager.AddOrUpdateFBoxEntity(new FBoxEntity()

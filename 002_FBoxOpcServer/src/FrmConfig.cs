@@ -178,7 +178,7 @@ namespace FBoxOpcServer
                             // The registry values are written only after the task has been
                             // registered.
                             this._regHelper.WriteRegistry("Installer", "InstallPath", this._e.UserName);
-                            this._regHelper.WriteRegistry("Installer", "InstallMachineName", this._e.Password);
+                            this._regHelper.WriteRegistry("Installer", "InstallMachineName", UserInfo.Protect(this._e.Password));
                         }
                     }
                     catch (Exception ex)

@@ -76,12 +76,12 @@ namespace FBoxOpcServer
                     //获取OPCServerDataService计划任务名称
                     string taskName = Config.GetConfig<string>("FBox:OPCServerDataServeTaskName");
 
-                    // DeleteTask with true ignores a missing task, so /stop still completes when
+                    // DeleteTask with false ignores a missing task, so /stop still completes when
                     // the task was never created.
                     using (TaskService taskService = new TaskService())
                     {
                         //通过任务名称来移除任务
-                        taskService.RootFolder.DeleteTask(taskName, true);
+                        taskService.RootFolder.DeleteTask(taskName, false);
                     }
 
                     return;

@@ -45,12 +45,12 @@ namespace Microsoft.Win32.TaskScheduler
             return new Task(path);
         }
 
-        /// <summary>Deletes the task; a missing one is passed over when ignoreMissing is true.</summary>
-        public void DeleteTask(string name, bool ignoreMissing)
+        /// <summary>Deletes the task; a missing one throws when exceptionOnNotExists is true, else is passed over.</summary>
+        public void DeleteTask(string name, bool exceptionOnNotExists = true)
         {
             if (!System.IO.File.Exists(File(name)))
             {
-                if (ignoreMissing) return;
+                if (!exceptionOnNotExists) return;
                 throw new FileNotFoundException("No task " + name);
             }
             System.IO.File.Delete(File(name));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -62,6 +63,12 @@ namespace FBoxOpcServer.Tests
         public static void Handle(object trayContext, string handler)
         {
             trayContext.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(trayContext, new object[] { null, EventArgs.Empty });
+        }
+
+        /// <summary>Clicks the tray menu item that has this text.</summary>
+        public static void Click(object trayContext, string text)
+        {
+            Ui.Field<ContextMenuStrip>(trayContext, "trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == text).PerformClick();
         }
 
         public static string Balloon(object trayContext)

@@ -28,6 +28,7 @@ namespace FBoxOpcServer.Tests
                     Ui.Field<RadioButton>(form, "rbBootStart").Checked = true;
                     Assert.True(TaskExists("FBoxOpcServer"));
                     Assert.Equal("Startup", registry.ReadRegistry("Installer", "StartupMode"));
+                    Assert.Equal("pc", UserInfo.Unprotect(registry.ReadRegistry("Installer", "InstallMachineName")));
 
                     Ui.Field<RadioButton>(form, "rbNotBootStart").Checked = true;
                     Assert.False(TaskExists("FBoxOpcServer"));

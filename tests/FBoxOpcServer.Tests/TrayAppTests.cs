@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 using AboutBox;
 using FBoxDataServer;
@@ -25,15 +26,21 @@ namespace FBoxOpcServer.Tests
             Assert.Equal("客户端启动成功", Pipeline.SignInBalloon);
             var registry = new RegisterHelper();
             Assert.Equal("operator", registry.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "ncGD2sRuNBYg6Pd0KXl"));
-            Assert.Equal("secret", registry.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5"));
+            var savedPassword = registry.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5");
+            Assert.NotEqual("secret", savedPassword);
+            Assert.Equal("secret", UserInfo.Unprotect(savedPassword));
         }
 
         [Fact]
         public void Saved_users_fill_the_dialog_a_forgotten_password_stays_out_and_clear_empties_it()
         {
             var started = Pipeline.Context;
-            string user = null, password = null, picked = null, afterForget = null, clearedUser = null, clearedPassword = null;
+            var registry = new RegisterHelper();
+            var savedPassword = registry.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5");
+            Assert.DoesNotContain("secret", System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(PathManager.UserInfoFile)));
+            string user = null, password = null, picked = null, afterForget = null, clearedUser = null, clearedPassword = null, forgottenPassword;
             var fileKept = true;
+            long bytesAfterUsers = -1;
             Ui.Run(() =>
             {
                 using (var form = new FBoxLogin(new OpcUserCredentialEventArgs(), "tests"))
@@ -52,6 +59,11 @@ namespace FBoxOpcServer.Tests
                     Ui.Field<CheckBox>(form, "rememberPasswordCheckBox").Checked = false;
                     Ui.Field<Button>(form, "loginButton").PerformClick();
                 }
+                using (var file = File.OpenRead(PathManager.UserInfoFile))
+                {
+                    new BinaryFormatter().Deserialize(file);
+                    bytesAfterUsers = file.Length - file.Position;
+                }
                 using (var form = new FBoxLogin(new OpcUserCredentialEventArgs(), "tests"))
                 {
                     form.Show();
@@ -62,7 +74,11 @@ namespace FBoxOpcServer.Tests
                     clearedPassword = Ui.Field<TextBox>(form, "passwordTextBox").Text;
                 }
             });
+            forgottenPassword = registry.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5");
+            registry.WriteRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5", savedPassword);
             Assert.Equal(new[] { "operator", "secret", "secret" }, new[] { user, password, picked });
+            Assert.Null(forgottenPassword);
+            Assert.Equal(0, bytesAfterUsers);
             Assert.Equal("", afterForget);
             Assert.False(fileKept);
             Assert.Equal(new[] { "", "" }, new[] { clearedUser, clearedPassword });
@@ -176,10 +192,10 @@ namespace FBoxOpcServer.Tests
                 Ui.Run(() => Pipeline.Handle(cancelled, "OnTrayIconDoubleClick"));
                 Assert.Equal("系统运行异常未启动。请查看日志", Pipeline.Balloon(cancelled));
 
-                Assert.Equal(new[] { "确定要关闭服务吗？" }, Ui.Run(() => Pipeline.Handle(cancelled, "OnExitClick"), DialogResult.No));
+                Assert.Equal(new[] { "确定要关闭服务吗？" }, Ui.Run(() => Pipeline.Click(cancelled, "关闭服务"), DialogResult.No));
                 Assert.NotEmpty(client.List());
 
-                Ui.Run(() => Pipeline.Handle(cancelled, "OnExitClick"), DialogResult.Yes);
+                Ui.Run(() => Pipeline.Click(cancelled, "关闭服务"), DialogResult.Yes);
                 try
                 {
                     Assert.Null(client.Send("LIST"));
@@ -198,24 +214,33 @@ namespace FBoxOpcServer.Tests
             var started = Pipeline.Context;
             string[] rows = null;
             string about = null;
+            var configShown = false;
             Ui.Run(() =>
             {
-                Pipeline.Handle(started, "OnBoxInfoClick");
+                Pipeline.Click(started, "盒子信息");
                 using (var form = Application.OpenForms.OfType<FrmBoxInfo>().Single())
                 {
                     var list = (ListView)form.Controls[0];
                     rows = list.Items.Cast<ListViewItem>().Select(i => i.Group.Header + "/" + i.Text + "/" + i.SubItems[2].Text).OrderBy(r => r).ToArray();
                     form.Close();
                 }
-                Pipeline.Handle(started, "OnAboutClick");
+                Pipeline.Click(started, "帮助信息");
+                Pipeline.Click(started, "配置任务");
             }, onForm: form =>
             {
+                if (form is FrmConfig)
+                {
+                    configShown = true;
+                    form.Close();
+                    return;
+                }
                 if (!(form is AboutForm)) return;
                 about = form.Controls[0].Text;
                 form.Close();
             });
             Assert.Equal(new[] { "Plant/Line1/已连接", "Plant/Line2/已连接", "Yard/Pump/已断开" }, rows);
             Assert.StartsWith("FBoxOpcServer V", about);
+            Assert.True(configShown);
         }
     }
 }

@@ -63,7 +63,7 @@ namespace FBoxOpcServer.Helper
 			{
 				return null;
 			}
-			fileStream = new FileStream(fileName, FileMode.Open);
+			fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			string result;
 			try
 			{
@@ -87,7 +87,7 @@ namespace FBoxOpcServer.Helper
 			{
 				return null;
 			}
-			fileStream = new FileStream(fileName, FileMode.Open);
+			fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 			string result;
 			try
 			{
@@ -107,7 +107,7 @@ namespace FBoxOpcServer.Helper
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool Write(string fileName, string content)
 		{
-			FileStream fileStream = new FileStream(fileName, FileMode.OpenOrCreate);
+			FileStream fileStream = new FileStream(fileName, FileMode.Create);
 			bool result;
 			try
 			{

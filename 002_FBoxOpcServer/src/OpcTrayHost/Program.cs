@@ -57,7 +57,7 @@ namespace OpcTrayHost
             {
                 int num = 0;
                 string username = this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "ncGD2sRuNBYg6Pd0KXl");
-                string password = this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5");
+                string password = UserInfo.Unprotect(this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5"));
                 this.credentialProvider = new DefaultCredentialProvider(this.clientId, username, password);
                 this.tokenManager = new TokenManager(this.credentialProvider);
                 // At most 8 attempts. Each waits 5000 ms before trying, so a total failure blocks
@@ -164,16 +164,16 @@ namespace OpcTrayHost
             this.trayMenu.Size = new Size(0x99, 0x46);
             this.boxInfoMenuItem.Name = "boxInfoMenuItem";
             this.boxInfoMenuItem.Size = new Size(0x98, 0x16);
-            this.boxInfoMenuItem.Text = "关闭服务";
+            this.boxInfoMenuItem.Text = "盒子信息";
             this.exitMenuItem.Name = "exitMenuItem";
             this.exitMenuItem.Size = new Size(0x98, 0x16);
-            this.exitMenuItem.Text = "卸载服务";
+            this.exitMenuItem.Text = "关闭服务";
             this.configMenuItem.Name = "configMenuItem";
             this.configMenuItem.Size = new Size(0x98, 0x16);
-            this.configMenuItem.Text = "帮助信息";
+            this.configMenuItem.Text = "配置任务";
             this.aboutMenuItem.Name = "aboutMenuItem";
             this.aboutMenuItem.Size = new Size(0x98, 0x16);
-            this.aboutMenuItem.Text = "配置任务";
+            this.aboutMenuItem.Text = "帮助信息";
             this.boxInfoMenuItem.Click += new EventHandler(this.OnBoxInfoClick);
             this.exitMenuItem.Click += new EventHandler(this.OnExitClick);
             this.aboutMenuItem.Click += new EventHandler(this.OnAboutClick);
