@@ -86,11 +86,10 @@ namespace FBoxDataServer
                             promise.TrySetResult(res);
                             return;
                         }
-                        else if (res.StatusCode == HttpStatusCode.Unauthorized)
+                        else if (res.StatusCode == HttpStatusCode.Unauthorized && retryCount < maxRetryCount)
                         {
-                            // A 401 reply always clears the token and retries, whatever
-                            // maxRetryCount is. The retryCount check further down never runs for
-                            // this case.
+                            // A 401 reply clears the token and retries while maxRetryCount allows;
+                            // past it, the check further down allows the one token refresh.
                             this._tokenManager.AccessToken = null;
                             retryCount++;
                             // Delays grow in a straight line: 2 s before the first retry, 4 s
@@ -103,8 +102,9 @@ namespace FBoxDataServer
                     }
 
                     // This point is reached when the request faulted or was cancelled, or when it
-                    // returned a non-success code other than 401. With maxRetryCount = 0 there is
-                    // a single attempt and no retry.
+                    // returned another non-success code or a 401 past maxRetryCount. With
+                    // maxRetryCount = 0 there is a single attempt, and after a 401 one retry with a
+                    // new token.
                     if (retryCount < maxRetryCount || (res?.StatusCode == HttpStatusCode.Unauthorized && retryCount == 0))
                     {
                         if(res?.StatusCode == HttpStatusCode.Unauthorized)
@@ -212,10 +212,10 @@ namespace FBoxDataServer
                             promise.TrySetResult(res);
                             return;
                         }
-                        else if (res.StatusCode == HttpStatusCode.Unauthorized)
+                        else if (res.StatusCode == HttpStatusCode.Unauthorized && retryCount < maxRetryCount)
                         {
-                            // Same rule as the main server: a 401 always clears the token and
-                            // retries without limit, with a delay that grows 2 s per attempt.
+                            // Same rule as the main server: a 401 clears the token and retries
+                            // while maxRetryCount allows, with a delay that grows 2 s per attempt.
                             this._tokenManager.AccessToken = null;
                             retryCount++;
                             Thread.Sleep(retryCount * 2000);

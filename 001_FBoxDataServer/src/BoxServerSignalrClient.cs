@@ -17,6 +17,7 @@ namespace FBoxDataServer
         HubConnection signalrConnection;
         LogManager logManager = new LogManager();
         bool isReconnecting = false;
+        bool isStopped = false;
         IHubProxy hubproxy;
 
         /// <summary>
@@ -88,6 +89,7 @@ namespace FBoxDataServer
             // The client id travels in the query string as __boxId on every request of this
             // connection.
             signalrConnection = new HubConnection(signalrUrl, string.Format("__boxId={0}", this.clientid));
+            isStopped = false;
 
             // In debug mode all traffic goes through a local HTTP proxy on port 8888.
             if (NewLife.Configuration.Config.GetConfig<bool>("IsDebug"))
@@ -102,13 +104,14 @@ namespace FBoxDataServer
                 DMonDefRemoveEvent?.Invoke(new DMonDefRemoveArgs(o, r));
             });
 
-            // Every close restarts the connection through the token check and the retry loop, so
-            // the client keeps reconnecting until it is disposed.
+            // Every close not caused by Stop restarts the connection through the token check and
+            // the retry loop.
             signalrConnection.Closed += delegate
             {
                 logManager.WriteLog(string.Format("signalr 连接已关闭：{0}", signalrUrl));
                 SignalRDisconnectEvent?.Invoke(signalrUrl);
-                StartConnection();
+                if (!isStopped)
+                    StartConnection();
             };
 
             hubproxy.On<long, string>("OnDMonAdd", delegate (long o, string r)
@@ -209,7 +212,9 @@ namespace FBoxDataServer
         /// </summary>
         public void Stop()
         {
-            // Dispose needs Initialize to have run first, or signalrConnection is null.
+            // Dispose needs Initialize to have run first, or signalrConnection is null. Initialize
+            // makes a connection that can be started again.
+            isStopped = true;
             signalrConnection.Dispose();
         }
 
@@ -242,9 +247,8 @@ namespace FBoxDataServer
                 signalrConnection.Headers["Authorization"] = string.Format("Bearer {0}", tokenManager.AccessToken);
                 signalrConnection.Start().ContinueWith(task =>
                 {
-                    // The flag is cleared first, so the recursive Reconnect calls below are not
-                    // rejected by the guard.
-                    isReconnecting = false;
+                    // The flag is cleared only before this chain's own Reconnect, so the Closed
+                    // handler that Stop raises below is rejected by the guard and one chain retries.
                     if (task.Exception != null)
                     {
                         var taskex = task.Exception;
@@ -257,8 +261,10 @@ namespace FBoxDataServer
                         if (message != null && message.Contains("Already connected"))
                         {
                             tokenManager.GetToken();
+                            isReconnecting = false;
                             Reconnect();
                             System.Threading.Thread.Sleep(4000);
+                            return;
                         }
                         else
                         {
@@ -270,6 +276,7 @@ namespace FBoxDataServer
                     // through to sleep and retry.
                     if (task.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                     {
+                        isReconnecting = false;
                         return;
                     }
 
@@ -281,6 +288,7 @@ namespace FBoxDataServer
                     {
                         nextReconnectInterval = 4000;
                     }
+                    isReconnecting = false;
                     Reconnect();
                 });
             }
@@ -296,6 +304,7 @@ namespace FBoxDataServer
                 // timernum changes only when Start throws synchronously, before any task is
                 // returned.
                 timernum++;
+                isReconnecting = false;
             }
         }
 
@@ -311,8 +320,8 @@ namespace FBoxDataServer
                 SignalRMessageEvent(new SignalRArgs(string.Format("en:{0};{1}-{2}", en, SignalRStatueConvert.Convert(o.OldState), SignalRStatueConvert.Convert(o.NewState))));
             }
 
-            //非重连状态，触发掉线函数
-            if (o.NewState != ConnectionState.Reconnecting)
+            //连接断开，触发掉线函数
+            if (o.NewState == ConnectionState.Disconnected)
             {
                 SignalRDisconnectEvent?.Invoke(signalrUrl);
             }

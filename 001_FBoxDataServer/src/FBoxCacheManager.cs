@@ -66,9 +66,9 @@ namespace FBoxDataServer
                 {
                     foreach (var boxEntity in fboxList)
                     {
-                        // Point groups are matched by BoxId only, not BoxRegId, so a point group
-                        // is removed with any box sharing that BoxId.
-                        var dmonGroupList = FBoxDMonGroupList.Where(x => x.BoxId == boxEntity.BoxId).ToList();
+                        // Point groups are matched by BoxRegId and BoxId, so another registration
+                        // of the same box keeps its point groups.
+                        var dmonGroupList = FBoxDMonGroupList.Where(x => x.BoxRegId == boxEntity.BoxRegId && x.BoxId == boxEntity.BoxId).ToList();
                         if (dmonGroupList.Count() > 0)
                         {
                             foreach (var dMonGroup in dmonGroupList)
@@ -147,12 +147,11 @@ namespace FBoxDataServer
             }
         }
 
-        /// <summary>
-        /// Reads the list without taking the lock.
-        /// </summary>
         public BoxConnectionState GetConnectionState(long boxId)
         {
-            var box = FBoxEntitiyList.FirstOrDefault(x => x.BoxId == boxId);
+            FBoxCacheEntity.FBoxEntity box;
+            lock (this.locker)
+                box = FBoxEntitiyList.FirstOrDefault(x => x.BoxId == boxId);
             // An unknown box reports Disconnected rather than failing.
             if (box == null)
                 return BoxConnectionState.Disconnected;
@@ -173,10 +172,9 @@ namespace FBoxDataServer
             lock (this.locker)
             {
                 var fboxList = FBoxEntitiyList.Where(x => x.BoxRegId == regId && x.BoxId == boxId).ToList();
-                // Point groups and their definitions are removed by BoxId even when no box matches
-                // both regId and boxId, so a wrong regId still clears the point data for that
-                // BoxId.
-                var dmonGroups = FBoxDMonGroupList.Where(x => x.BoxId == boxId).ToList();
+                // Point groups and their definitions are matched on regId and boxId like the box,
+                // so another registration of the same box keeps its point data.
+                var dmonGroups = FBoxDMonGroupList.Where(x => x.BoxRegId == regId && x.BoxId == boxId).ToList();
                 if (dmonGroups.Count > 0)
                 {
                     foreach (var dMonGroup in dmonGroups)

@@ -118,9 +118,9 @@ namespace FBoxDataServer
                 {
                     foreach (var x in boxEntityList)
                     {
-                        // Monitoring groups belong to a box only through BoxUid. Every group whose
-                        // BoxUid matches a removed box goes, whatever its BoxRegId.
-                        var dmonGroupList = FBoxDMonGroupList.Where(f => f.BoxUid == x.BoxUid).ToList();
+                        // Monitoring groups belong to a box through BoxRegId and BoxUid, so another
+                        // registration of the same box keeps its groups.
+                        var dmonGroupList = FBoxDMonGroupList.Where(f => f.BoxRegId == x.BoxRegId && f.BoxUid == x.BoxUid).ToList();
                         if (dmonGroupList.Count > 0)
                         {
                             foreach (var y in dmonGroupList)
@@ -247,10 +247,9 @@ namespace FBoxDataServer
             lock (_SyncObj)
             {
                 var boxEntityList = FBoxEntitiyList.Where(x => x.BoxRegId == regId && x.BoxUid == boxUid).ToList();
-                // Dependents are matched on BoxUid alone, while the box entry is matched on regId
-                // and BoxUid. If two entries share a BoxUid, removing one also drops the
-                // monitoring groups and definitions that the other still points to.
-                var dmonGroupList = FBoxDMonGroupList.Where(x => x.BoxUid == boxUid).ToList();
+                // Dependents are matched on regId and BoxUid like the box entry, so another entry
+                // that shares the BoxUid keeps its monitoring groups and definitions.
+                var dmonGroupList = FBoxDMonGroupList.Where(x => x.BoxRegId == regId && x.BoxUid == boxUid).ToList();
                 if (dmonGroupList.Count > 0)
                 {
                     foreach (var x in dmonGroupList)
@@ -359,7 +358,10 @@ namespace FBoxDataServer
         public FBoxEntity GetFBoxEntityByBoxUid(string boxUid)
         {
             // Several entries can share a BoxUid; the first one in insertion order is returned.
-            return FBoxEntitiyList.FirstOrDefault(x => x.BoxUid == boxUid);
+            lock (_SyncObj)
+            {
+                return FBoxEntitiyList.FirstOrDefault(x => x.BoxUid == boxUid);
+            }
 
         }
 

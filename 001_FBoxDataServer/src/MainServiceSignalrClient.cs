@@ -13,6 +13,7 @@ namespace FBoxDataServer
       private readonly TokenManager tokenManager;
       private readonly string mainSignalRUrl;
       private bool isStarted;
+      private bool isStopped;
       private HubConnection hubConnection;
       private int retryCount;
       private int reconnectDelay;
@@ -45,6 +46,7 @@ namespace FBoxDataServer
       {
          // Must run before StartConnection or Stop, which use hubConnection without a null check.
          this.hubConnection = new HubConnection(this.mainSignalRUrl);
+         this.isStopped = false;
          if (Config.GetConfig<bool>("UseProxyHost"))
          {
             this.hubConnection.Proxy = new WebProxy(new Uri("http://192.168.5.167:9999"), false);
@@ -88,6 +90,8 @@ namespace FBoxDataServer
             {
                this.logger.WriteLog(string.Format("{0}StartHubConnection error,Exception{1}", "1111连接启动异常", ex));
             }
+            // No continuation runs after a synchronous failure, so the flag is cleared here.
+            this.isStarted = false;
             this.retryCount += 1;
          }
       }
@@ -105,6 +109,7 @@ namespace FBoxDataServer
       [MethodImpl(MethodImplOptions.NoInlining)]
       public void Stop()
       {
+         this.isStopped = true;
          this.hubConnection.Dispose();
       }
       [MethodImpl(MethodImplOptions.NoInlining)]
@@ -138,9 +143,11 @@ namespace FBoxDataServer
       private void HubConnection_Closed()
       {
          this.logger.WriteLog("1111" + this.mainSignalRUrl + "连接已关闭，重启；");
-         // Each close starts again without limit. A Closed event raised after Stop disposed the
-         // connection also lands here.
-         this.StartConnection();
+         // Each close starts again without limit, except the one raised by Stop.
+         if (!this.isStopped)
+         {
+            this.StartConnection();
+         }
       }
       [MethodImpl(MethodImplOptions.NoInlining)]
       private void OnStartCompleted(System.Threading.Tasks.Task task)
@@ -157,14 +164,14 @@ namespace FBoxDataServer
                this.tokenManager.GetToken(this.accessToken);
                System.Threading.Thread.Sleep(5000);
                this.StartHubConnection();
+               return;
             }
             else
             {
                this.hubConnection.Stop();
             }
          }
-         // Runs after the 401 branch too, so a failed start with a renewed token restarts twice:
-         // once after the fixed 5 s sleep and once here. The sleep blocks the continuation thread.
+         // A failed start other than a 401 restarts here. The sleep blocks the continuation thread.
          if (task.Status != System.Threading.Tasks.TaskStatus.RanToCompletion)
          {
             System.Threading.Thread.Sleep(this.reconnectDelay);

@@ -237,6 +237,10 @@ namespace FBoxDataServer
                     uint newHandlerId = AddTagEventCallBack(tagEntity);
                     UpdateTagHandlerId(tagEntity, newHandlerId);
                 }
+                // The new point takes the held one's place, so readings go to its handler id.
+                TagEntitiyDic[tagEntity.MonitorUid] = tagEntity;
+                var boxTags = BoxToTagDic[entity.BoxUid];
+                boxTags[boxTags.IndexOf(entity)] = tagEntity;
             }
         }
 
@@ -244,13 +248,14 @@ namespace FBoxDataServer
         {
             lock (_tagDicLock)
             {
-                // Only subscribers are notified here; the point stays in TagEntitiyDic and
-                // BoxToTagDic.
+                // The point leaves TagEntitiyDic and BoxToTagDic, and subscribers are notified.
                 TagEntity entity = TagEntitiyDic.Values.Where(x => x.MonitorUid == tagEntity.MonitorUid).FirstOrDefault();
                 if (entity == null)
                 {
                     return;
                 }
+                TagEntitiyDic.Remove(entity.MonitorUid);
+                BoxToTagDic[entity.BoxUid].Remove(entity);
                 if (RemoveTagEntityEventCallBack != null)
                 {
                     RemoveTagEntityEventCallBack(new List<TagEntity>() { entity });
@@ -403,9 +408,8 @@ namespace FBoxDataServer
                         List<TagEntity> tagEntityList = TagEntitiyDic.Values.Where(x => x.MonitorGroupUid == dMonGroupId).ToList();
                         foreach (TagEntity entity in tagEntityList)
                         {
-                            // Entries stay in BoxToTagDic, so that map can still hold removed
-                            // points.
                             TagEntitiyDic.Remove(entity.MonitorUid);
+                            BoxToTagDic[entity.BoxUid].Remove(entity);
                         }
                         // The removed list is reported even when it is empty.
                         if (RemoveTagEntityEventCallBack == null)
@@ -430,6 +434,7 @@ namespace FBoxDataServer
                         foreach (TagEntity entity in tagEntityList)
                         {
                             TagEntitiyDic.Remove(entity.MonitorUid);
+                            BoxToTagDic[entity.BoxUid].Remove(entity);
                         }
                         if (RemoveTagEntityEventCallBack != null)
                         {

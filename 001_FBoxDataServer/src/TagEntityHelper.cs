@@ -43,8 +43,7 @@ namespace FBoxDataServer
         {
             List<TagEntity> updateTags = new List<TagEntity>();
 
-            // Matching entries are updated in place: the returned items are the old objects, not
-            // the new ones, so callers holding oldList see the session id change.
+            // The returned items are the new objects, so the changed fields reach the caller.
             foreach (TagEntity o in oldList)
             {
                 foreach (TagEntity t in newList)
@@ -64,10 +63,8 @@ namespace FBoxDataServer
                             || o.MonitorGroupUid != t.MonitorGroupUid
                             || o.TagName != t.TagName)
                         {
-                            // Only the session id is copied across; the differing fields keep
-                            // their old values on the returned object.
                             o.BoxCurrentSessionId = t.BoxCurrentSessionId;
-                            updateTags.Add(o);
+                            updateTags.Add(t);
                         }
                     }
                 }

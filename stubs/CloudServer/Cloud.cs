@@ -263,7 +263,7 @@ namespace CloudServer
                 return;
             }
             point.Value = (string)body["value"];
-            lock (writes) writes.Add(new { id = point.Uid, value = body["value"], type = body["type"] });
+            lock (writes) writes.Add(body);
             Reply(context, 200, new object[0]);
         }
 

@@ -44,9 +44,13 @@ namespace FBoxOpcServer.Tests
             Assert.DoesNotContain(cache.FBoxDMonDefList, d => d.DMonDefUid == 7204);
             Assert.DoesNotContain(cache.FBoxGroupEntityList, g => g.GroupId == 7201);
 
+            // Box 7302 has a second registration, which keeps its point group.
+            cache.AddOrUpdateFBoxEntity(new FBoxEntity { BoxGroupId = 7301, BoxRegId = 7399, BoxId = 7302 });
+            cache.AddOrUpdateDMonGroupEntity(new FBoxDMonGroup { BoxId = 7302, BoxRegId = 7399, DMonGroupUid = 7305 });
             cache.RemoveBoxEntity(7303, 7302);
-            Assert.Null(cache.GetFBoxEntityByBoxUid(7302));
+            Assert.Equal(7399, cache.GetFBoxEntityByBoxUid(7302).BoxRegId);
             Assert.Null(cache.GetFBoxEntityByDMonGroupId(7303));
+            Assert.NotNull(cache.GetFBoxEntityByDMonGroupId(7305));
             Assert.DoesNotContain(cache.FBoxDMonDefList, d => d.DMonDefUid == 7304);
             Assert.Contains(cache.FBoxGroupEntityList, g => g.GroupId == 7301);
         }

@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
 using FBoxDataServer;
 using FBoxDataServer.CustomerException;
 using FBoxDataServer.Entity;
@@ -71,6 +73,19 @@ namespace FBoxOpcServer.Tests
             Assert.Contains("\"alias\":\"Pump\"", group.Content.ReadAsStringAsync().Result);
             var reply = app.CallBoxServer((http, args) => helper.StartDmonOnBox(http, new StartDmonOnBoxArgs { BoxId = 999 }), new object[] { "http://127.0.0.1:5082/" });
             Assert.Equal("API请求失败！", Assert.Throws<AggregateException>(() => reply.Result).InnerException.Message);
+
+            // A server that keeps refusing ends the call after one retry with a new token.
+            Func<HttpClient, object, Task<HttpResponseMessage>> refused = (http, args) =>
+            {
+                var request = new HttpRequestMessage(HttpMethod.Get, "api/boxs/group/2");
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", "at-revoked");
+                return http.SendAsync(request);
+            };
+            Assert.Throws<AggregateException>(() => app.CallMainServer((http, args) => refused(http, args), new object[0]).Wait(15000));
+            Assert.Throws<AggregateException>(() => app.CallBoxServer((http, args) => refused(http, args), new object[] { "http://127.0.0.1:5082/" }).Wait(15000));
+            var refusedBox = box.CallServer(refused, null);
+            Assert.True(((IAsyncResult)refusedBox).AsyncWaitHandle.WaitOne(15000));
+            Assert.True(refusedBox.IsCanceled);
         }
 
         [Fact]
@@ -103,7 +118,7 @@ namespace FBoxOpcServer.Tests
             Assert.True(states.TryTake(out var changed, 10000), "box state");
             Assert.Equal(BoxConnectionState.Disconnected, changed.Single().NewState);
 
-            while (disconnected.TryTake(out _)) { }
+            Assert.Empty(disconnected);
             Assert.True(CloudControl.Drop(5080) >= 1);
             Assert.True(disconnected.TryTake(out var dropped, 20000), "closed");
             Assert.Equal("http://127.0.0.1:5080/", dropped);

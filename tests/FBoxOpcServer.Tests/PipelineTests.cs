@@ -1,4 +1,5 @@
 using System.Linq;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace FBoxOpcServer.Tests
@@ -23,6 +24,7 @@ namespace FBoxOpcServer.Tests
 
                 Assert.Equal("OK\t0x00000000", client.Send("WRITE Plant@Line2@Counts@Count 42"));
                 Assert.True(CloudControl.WaitUntil(() => CloudControl.Log()["writes"].Any(w => (long)w["id"] == 100201 && (string)w["value"] == "42")));
+                Assert.All(CloudControl.Log()["writes"], w => Assert.Equal(new[] { "id", "value", "type" }, ((JObject)w).Properties().Select(p => p.Name)));
             }
         }
     }

@@ -43,15 +43,17 @@ namespace FBoxOpcServer.Tests
                 var renamed = Point(9001, 900101, "box2");
                 cache.PrcessTagList(new List<TagEntity> { renamed, Point(9001, 900102) }, 9001);
                 Assert.Equal(new uint[] { 101 }, removed);
-                Assert.Single(added);
+                Assert.Equal("group@box2@pg@p900101", added.Single().TagName);
+                Assert.Same(renamed, cache.GetEntityByMonitorUid(900101));
                 Assert.Equal(103u, cache.GetEntityByMonitorUid(900101).HandlerId);
 
                 // A point missing from the new list is removed; a new one is added.
                 removed.Clear();
                 added.Clear();
-                cache.PrcessTagList(new List<TagEntity> { Point(9001, 900101), Point(9001, 900103) }, 9001);
+                cache.PrcessTagList(new List<TagEntity> { Point(9001, 900101, "box2"), Point(9001, 900103) }, 9001);
                 Assert.Equal(new uint[] { 102 }, removed);
                 Assert.Equal(900103, added.Single().MonitorUid);
+                Assert.Null(cache.GetEntityByMonitorUid(900102));
             }
             finally
             {

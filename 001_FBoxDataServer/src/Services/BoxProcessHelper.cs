@@ -136,8 +136,10 @@ namespace FBoxDataServer.Services
         public DMonWriteValueType Type { get; set; }
 
         /// <summary>
-        /// This token is handed to PostAsync so a pending write can be cancelled.
+        /// This token is handed to PostAsync so a pending write can be cancelled; it is not part
+        /// of the request body.
         /// </summary>
+        [JsonIgnore]
         public System.Threading.CancellationToken Ct { get; set; }
     }
 

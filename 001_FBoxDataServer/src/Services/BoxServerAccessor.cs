@@ -34,7 +34,8 @@ namespace FBoxDataServer.Services
 
         /// <summary>
         /// The returned task fails only on a non-completed request or a thrown exception. Any
-        /// rejection other than unauthorized ends as cancelled.
+        /// other rejection ends as cancelled, an unauthorized one after one retry with a new token,
+        /// or after maxRetryCount retries when that is more.
         /// </summary>
         public Task<HttpResponseMessage> CallServer<T>(Func<HttpClient, T, Task<HttpResponseMessage>> func, T t, int maxRetryCount = 0)
         {
@@ -70,16 +71,18 @@ namespace FBoxDataServer.Services
                         {
                             promise.TrySetResult(msg);
                         }
-                        else if (msg.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                        else if (msg.StatusCode == System.Net.HttpStatusCode.Unauthorized && (retryCount == 0 || retryCount < maxRetryCount))
                         {
                             // Clearing the token makes the next attempt fetch a new one.
                             tokenManager.AccessToken = null;
+                            msg.Dispose();
                             // The delay grows with each retry: 2 s, then 4 s, then 6 s.
                             Thread.Sleep((++retryCount) * 2000);
                             CallServer<T>(promise, func, args, maxRetryCount, retryCount);
                         }
                         else
                         {
+                            msg.Dispose();
                             promise.TrySetCanceled();
                         }
                     }

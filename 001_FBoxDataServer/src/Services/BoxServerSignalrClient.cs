@@ -243,9 +243,8 @@ namespace FBoxDataServer.Services
                 var serverIndex = dSignalrUrl.Substring(0, dSignalrUrl.Length - 5);
                 SignalRMessageEvent(new SignalRArgs(string.Concat("服务", serverIndex, "==>状态从", SignalRStatueConvert.Convert(o.OldState), "变为", SignalRStatueConvert.Convert(o.NewState))));
             }
-            // Every state change except Reconnecting raises SignalRDisconnectEvent, including the
-            // change to Connected.
-            if (o.NewState != ConnectionState.Reconnecting)
+            // Only the change to Disconnected raises SignalRDisconnectEvent; Closed raises it too.
+            if (o.NewState == ConnectionState.Disconnected)
             {
                 if (SignalRDisconnectEvent != null)
                     SignalRDisconnectEvent(dSignalrUrl);
