@@ -373,7 +373,7 @@ namespace FBoxOpcServer
                 {
                     BinaryFormatter binaryFormatter = new BinaryFormatter();
                     userInfo.UserName = this.userNameComboBox.Text;
-                    userInfo.Password = this.rememberPasswordCheckBox.Checked ? UserInfo.Protect(this.passwordTextBox.Text.Trim()) : string.Empty;
+                    userInfo.Password = this.rememberPasswordCheckBox.Checked ? UserInfo.Protect(this.passwordTextBox.Text) : string.Empty;
                     if (this.userInfos.ContainsKey(userInfo.UserName))
                     {
                         this.userInfos.Remove(userInfo.UserName);

@@ -333,7 +333,7 @@ namespace FBoxOpcServer
 
         /// <summary>
         /// Write worker. Each wake-up takes every write queued since the last pass, then sends them
-        /// in groups of MaxParallelisim and waits for each full group before starting the next.
+        /// in groups of MaxParallelisim and waits for each group before starting the next.
         /// With the default of 3, seven writes go out as 3, then 3, then 1.
         /// </summary>
         private void DealWriteTasks()
@@ -362,8 +362,10 @@ namespace FBoxOpcServer
                     var tasks = new List<Task>(parallelCount);
                     foreach (var pair in writeTasks)
                     {
-                        tasks.Add(WriteDmon(pair.Value));
-                        if (tasks.Count >= parallelCount)
+                        // A write that could not start counts as done, so WaitAll gets no null.
+                        tasks.Add(WriteDmon(pair.Value) ?? Task.CompletedTask);
+                        // The last, partial group is waited for too, before the next pass.
+                        if (tasks.Count >= parallelCount || pair.Key == writeTasks[writeTasks.Length - 1].Key)
                         {
                             try
                             {

@@ -116,9 +116,9 @@ namespace FBoxOpcServer
 
                     NewLife.Configuration.Config.SetConfig("HttpConfig:HttpIP", this.txtPort.Text.Trim());
 
-                    NewLife.Configuration.Config.SetConfig("serverUrl", this.txtPort.Text + "/opc/Open");
+                    NewLife.Configuration.Config.SetConfig("serverUrl", this.txtPort.Text.Trim() + "/opc/Open");
 
-                    NewLife.Configuration.Config.SetConfig("AssetsUrl", this.txtPort.Text + "/Assets/index.html");
+                    NewLife.Configuration.Config.SetConfig("AssetsUrl", this.txtPort.Text.Trim() + "/Assets/index.html");
                     MessageBoxUtil.ShowMessageBoxInfo("保存成功！");
 
                 }
@@ -136,9 +136,8 @@ namespace FBoxOpcServer
                 {
                     try
                     {
-                        // The path is built from the process's current working directory, which
-                        // may differ from the folder the executable is in.
-                        string exepath = Environment.CurrentDirectory + "\\FBoxOpcServer3.exe";
+                        // The path is built from the folder the executable is in.
+                        string exepath = Application.StartupPath + "\\FBoxOpcServer3.exe";
 
                         //创建Task Scheduler实例
                         using (TaskService ts = new TaskService())

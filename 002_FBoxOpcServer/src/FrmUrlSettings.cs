@@ -76,8 +76,8 @@ namespace FBoxOpcServer
             {
                 Config.SetConfig("SelfUrl", this.tb_selfUrl.Text.Trim());
                 Config.SetConfig("ExeFilePath", this.tb_exeFilePath.Text.Trim());
-                Config.SetConfig("SettingKeyA", this.tb_exeFilePath.Text + "SettingSuffixA");
-                Config.SetConfig("SettingKeyB", this.tb_exeFilePath.Text + "SettingSuffixB");
+                Config.SetConfig("SettingKeyA", this.tb_exeFilePath.Text.Trim() + "SettingSuffixA");
+                Config.SetConfig("SettingKeyB", this.tb_exeFilePath.Text.Trim() + "SettingSuffixB");
 
                 MessageBoxUtil.ShowMessageBoxInfo("保存成功！");
 

@@ -8,7 +8,7 @@ namespace FBoxOpcServer.Tests
     public class IOHelperExTests
     {
         [Fact]
-        public void Write_replaces_the_content()
+        public void Write_replaces_the_content_and_FindFile_finds_a_file_in_the_folder_itself()
         {
             var dir = Path.Combine(Path.GetTempPath(), "iohelper-" + Guid.NewGuid());
             Directory.CreateDirectory(dir);
@@ -16,6 +16,7 @@ namespace FBoxOpcServer.Tests
             IOHelperEx.Write(file, "longer content");
             IOHelperEx.Write(file, "short");
             Assert.Equal("short", IOHelperEx.Read(file));
+            Assert.True(IOHelperEx.FindFile(dir, "a.txt"));
             Directory.Delete(dir, true);
         }
     }

@@ -187,6 +187,8 @@ namespace FBoxOpcServer.Tests
 
             using (var client = new OpcClient())
             {
+                // Served once, so the runtime has taken this connection in before it is counted.
+                client.List();
                 Ui.Run(() => Pipeline.Handle(started, "OnTrayIconDoubleClick"));
                 Assert.Equal("当前客服端连接数量为:1", Pipeline.Balloon(started));
                 Ui.Run(() => Pipeline.Handle(cancelled, "OnTrayIconDoubleClick"));

@@ -117,9 +117,8 @@ namespace FBoxOpcServer.Helper
 					{
 						throw new SecurityException("Cannot write file:" + fileName + "");
 					}
-					// Encoding.Default is the system's ANSI code page, so the bytes written depend
-					// on the machine.
-					byte[] bytes = Encoding.Default.GetBytes(content);
+					// UTF-8, the encoding Read and ReadLine read with.
+					byte[] bytes = Encoding.UTF8.GetBytes(content);
 					fileStream.Write(bytes, 0, bytes.Length);
 				}
 				result = true;
@@ -311,12 +310,15 @@ namespace FBoxOpcServer.Helper
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool FindFile(DirectoryInfo dir, string fileName)
 		{
+			if (File.Exists(dir.FullName + "\\" + fileName))
+			{
+				return true;
+			}
 			DirectoryInfo[] directories = dir.GetDirectories();
 			for (int i = 0; i < directories.Length; i++)
 			{
 				DirectoryInfo directoryInfo = directories[i];
-				// Only subfolders are searched, so a file lying directly in the starting folder is
-				// not found.
+				// The starting folder was checked above, each subfolder is checked here.
 				if (File.Exists(directoryInfo.FullName + "\\" + fileName))
 				{
 					return true;

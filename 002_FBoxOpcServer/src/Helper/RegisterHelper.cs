@@ -21,11 +21,14 @@ namespace FBoxOpcServer.Helper
       {
         // A missing key and an access or argument error both yield false, so false does not prove
         // the key is absent.
-        if (Registry.LocalMachine.OpenSubKey(path) == null)
+        using (var regKey = Registry.LocalMachine.OpenSubKey(path))
         {
-          return false;
+          if (regKey == null)
+          {
+            return false;
+          }
+          return true;
         }
-        return true;
       }
       catch
       {
@@ -46,14 +49,17 @@ namespace FBoxOpcServer.Helper
       {
         // A missing key or value throws here and comes back as OPCConst.RegistryErr, while an
         // empty value comes back as null.
-        var value = Registry.LocalMachine.OpenSubKey(path).GetValue(key).ToString();
-        if (string.IsNullOrEmpty(value))
+        using (var regKey = Registry.LocalMachine.OpenSubKey(path))
         {
-          result = null;
-        }
-        else
-        {
-          result = value;
+          var value = regKey.GetValue(key).ToString();
+          if (string.IsNullOrEmpty(value))
+          {
+            result = null;
+          }
+          else
+          {
+            result = value;
+          }
         }
       }
       catch (Exception)
@@ -73,19 +79,21 @@ namespace FBoxOpcServer.Helper
     {
       try
       {
-        var regKey = Registry.LocalMachine.OpenSubKey(path, true);
-        // Group and owner are set to Administrators and inheritance is re-enabled before writing,
-        // so the write needs rights to change the key's security.
-        System.Security.AccessControl.RegistrySecurity rs = (System.Security.AccessControl.RegistrySecurity)regKey.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
-        rs.SetGroup(new System.Security.Principal.NTAccount("Administrators"));
-        rs.SetOwner(new System.Security.Principal.NTAccount("Administrators"));
-        rs.SetAccessRuleProtection(false, false);
-        regKey.SetAccessControl(rs);
+        using (var regKey = Registry.LocalMachine.OpenSubKey(path, true))
+        {
+          // Group and owner are set to Administrators and inheritance is re-enabled before writing,
+          // so the write needs rights to change the key's security.
+          System.Security.AccessControl.RegistrySecurity rs = (System.Security.AccessControl.RegistrySecurity)regKey.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
+          rs.SetGroup(new System.Security.Principal.NTAccount("Administrators"));
+          rs.SetOwner(new System.Security.Principal.NTAccount("Administrators"));
+          rs.SetAccessRuleProtection(false, false);
+          regKey.SetAccessControl(rs);
 
-        // The value is stored as a DWord, so the string must parse as a 32-bit number or the call
-        // throws and false is returned.
-        regKey.SetValue(key, value, RegistryValueKind.DWord);
-        return true;
+          // The value is stored as a DWord, so the string must parse as a 32-bit number or the call
+          // throws and false is returned.
+          regKey.SetValue(key, value, RegistryValueKind.DWord);
+          return true;
+        }
       }
       catch (Exception)
       {
@@ -106,9 +114,11 @@ namespace FBoxOpcServer.Helper
       try
       {
         // CreateSubKey makes any missing parent keys; the value is written as a string.
-        var registrykey = Registry.LocalMachine.CreateSubKey(path);
-        //key 为你要写入的key 第二个参数为你要写入的值 
-        Registry.LocalMachine.OpenSubKey(path, true).SetValue(key, value);
+        using (var registrykey = Registry.LocalMachine.CreateSubKey(path))
+        {
+          //key 为你要写入的key 第二个参数为你要写入的值 
+          registrykey.SetValue(key, value);
+        }
         return true;
       }
       catch (Exception)

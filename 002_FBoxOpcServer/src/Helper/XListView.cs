@@ -143,10 +143,10 @@ namespace FBoxOpcServer.Helper
 			}
 		}
 
-		private delegate ListViewGroupCollection FindGroupDelegate(ListView lsv, string key);
+		private delegate ListViewGroup FindGroupDelegate(ListView lsv, string key);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-		public static ListViewGroupCollection FindGroupByKey(ListView lsv, string key)
+		public static ListViewGroup FindGroupByKey(ListView lsv, string key)
 		{
 			IAsyncResult asyncResult = null;
 			if (lsv.InvokeRequired)
@@ -156,11 +156,11 @@ namespace FBoxOpcServer.Helper
 				// EndInvoke blocks until the UI thread has run the call, even after the 50 ms wait
 				// times out. It also rethrows any exception from that call. A worker can therefore
 				// stall for as long as the UI thread is busy.
-				return lsv.EndInvoke(asyncResult) as ListViewGroupCollection;
+				return lsv.EndInvoke(asyncResult) as ListViewGroup;
 			}
 			try
 			{
-				return lsv.Groups;
+				return lsv.Groups[key];
 			}
 			catch (Exception)
 			{
