@@ -48,8 +48,8 @@ namespace FBoxDataServer
             {
                 foreach (TagEntity t in newList)
                 {
-                    // If newList holds the same MonitorUid twice, the old tag can be added to the
-                    // result once per differing duplicate.
+                    // If newList holds the same MonitorUid twice, each differing duplicate is
+                    // added to the result.
                     if (o.MonitorUid == t.MonitorUid)
                     {
                         // MonitorName, DataType, Privilege, HandlerId and the value fields are not
@@ -63,7 +63,6 @@ namespace FBoxDataServer
                             || o.MonitorGroupUid != t.MonitorGroupUid
                             || o.TagName != t.TagName)
                         {
-                            o.BoxCurrentSessionId = t.BoxCurrentSessionId;
                             updateTags.Add(t);
                         }
                     }
