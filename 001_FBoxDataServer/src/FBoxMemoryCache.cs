@@ -44,7 +44,6 @@ namespace FBoxDataServer
         /// <summary>
         /// 构造函数
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         FBoxMemoryCache()
         {
             //初始化基础数据
@@ -60,7 +59,6 @@ namespace FBoxDataServer
         /// 获取缓存实例
         /// </summary>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static FBoxMemoryCache GetInstance()
         {
             // The instance is created by the static initializer, so each caller gets the same
@@ -72,7 +70,6 @@ namespace FBoxDataServer
         /// 添加-更新GroupEntity
         /// </summary>
         /// <param name="entity"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddOrUpdateFBoxGroupEntity(FBoxGroupEntity entity)
         {
             lock (_SyncObj)
@@ -102,7 +99,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="groupId"></param>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveFBoxGroupEntity(long groupId)
         {
             // Cascade order is point definitions, then monitoring groups, then boxes, then the box
@@ -166,7 +162,6 @@ namespace FBoxDataServer
         /// 添加-更新FBoxEntity
         /// </summary>
         /// <param name="entity"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddOrUpdateFBoxEntity(FBoxEntity entity)
         {
             lock (_SyncObj)
@@ -210,7 +205,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="boxUid"></param>
         /// <param name="state"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateFBoxState(string boxUid,BoxConnectionState state)
         {
             lock (_SyncObj)
@@ -229,7 +223,6 @@ namespace FBoxDataServer
         /// 获取boxEntity
         /// </summary>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public List<FBoxEntity> GetFBoxList()
         {
             // This returns the cache's own list, not a copy, and takes no lock.
@@ -241,7 +234,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="regId"></param>
         /// <param name="boxUid"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveBoxEntity(long regId, string boxUid)
         {
             lock (_SyncObj)
@@ -281,7 +273,6 @@ namespace FBoxDataServer
         /// <summary>
         ///通过DMonDef查询对应box实体
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FBoxEntity GetFBoxEntityByDMonDefUid(long dMonDefUid)
         {
             lock (_SyncObj)
@@ -309,7 +300,6 @@ namespace FBoxDataServer
 
         }
 
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FBoxEntity GetFBoxEntityByDMonGroupId(long dmonGroupId)
         {
             lock (_SyncObj)
@@ -331,7 +321,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="boxUid"></param>
         /// <param name="currentSessionId"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateBoxCurrentSessionEntity(string boxUid, int currentSessionId)
         {
             lock (_SyncObj)
@@ -354,7 +343,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="boxUid"></param>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public FBoxEntity GetFBoxEntityByBoxUid(string boxUid)
         {
             // Several entries can share a BoxUid; the first one in insertion order is returned.
@@ -370,7 +358,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="url"></param>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public IList<FBoxEntity> GetBoxEntityBySignalRUrl(string url)
         {
             lock (_SyncObj)
@@ -394,7 +381,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="boxUid"></param>
         /// <param name="currentSessionId"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void UpdateCurrentSessionIdByBoxUid(string boxUid, int currentSessionId)
         {
             lock (_SyncObj)
@@ -411,7 +397,6 @@ namespace FBoxDataServer
         /// </summary>
         /// <param name="boxUid"></param>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public List<FBoxEntity> GetFBoxEntityListByBoxUid(string boxUid)
         {
             lock (_SyncObj)
@@ -428,7 +413,6 @@ namespace FBoxDataServer
         /// 增加或更新FBoxDMonGroup
         /// </summary>
         /// <param name="entity"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddOrUpdateDMonGroupEntity(FBoxDMonGroup entity)
         {
             lock (_SyncObj)
@@ -459,7 +443,6 @@ namespace FBoxDataServer
         /// 详情删除DMonGroup和DMonDef
         /// </summary>
         /// <param name="groupId"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveFBoxDMonGroupEntity(long groupId)
         {
             lock (_SyncObj)
@@ -494,7 +477,6 @@ namespace FBoxDataServer
         /// 增加或更新DMonDef
         /// </summary>
         /// <param name="entity"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddOrUpdateDMonDefEntity(FBoxDMonDef entity)
         {
             lock (_SyncObj)
@@ -523,7 +505,6 @@ namespace FBoxDataServer
         /// 详情删除DMonDef实体类
         /// </summary>
         /// <param name="dMonUid"></param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void RemoveFBoxDMonDefEntity(long dMonUid)
         {
             lock (_SyncObj)

@@ -1,6 +1,5 @@
 using Thinktecture.IdentityModel.Client;
 using System;
-using System.Runtime.CompilerServices;
 using Microsoft.AspNet.SignalR.Client;
 using System.Net;
 using FBoxDataServer.FBoxArgs;
@@ -20,18 +19,14 @@ namespace FBoxDataServer
       private readonly string accessToken;
       private IHubProxy HubProxy
       {
-         [MethodImpl(MethodImplOptions.NoInlining)]
          get;
-         [MethodImpl(MethodImplOptions.NoInlining)]
          set;
       }
       public event Action<SignalRArgs> SignalRMessageEvent;
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public MainServiceSignalrClient()
       {
          this.logger = new LogManager();
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public MainServiceSignalrClient(String mainSignalRUrl, TokenManager tokenManager)
       {
          this.logger = new LogManager();
@@ -41,7 +36,6 @@ namespace FBoxDataServer
          // not the current one.
          this.accessToken = (String)tokenManager.AccessToken;
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public void Initialize()
       {
          // Must run before StartConnection or Stop, which use hubConnection without a null check.
@@ -56,7 +50,6 @@ namespace FBoxDataServer
          this.hubConnection.Error += new Action<Exception>(this.HubConnection_Error);
          this.HubProxy = this.hubConnection.CreateHubProxy("MainServerSignalrHub");
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       private void StartHubConnection()
       {
          if (this.isStarted)
@@ -95,7 +88,6 @@ namespace FBoxDataServer
             this.retryCount += 1;
          }
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public void StartConnection()
       {
          // Fetches a token only when none is held. An expired but non-empty token is sent as is,
@@ -106,13 +98,11 @@ namespace FBoxDataServer
          }
          this.StartHubConnection();
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       public void Stop()
       {
          this.isStopped = true;
          this.hubConnection.Dispose();
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       private void HubConnection_Error(Exception exception)
       {
          if (exception.GetBaseException().Message.Contains("401"))
@@ -123,7 +113,6 @@ namespace FBoxDataServer
          this.logger.WriteLog("hubConnection.Error-error");
          this.logger.WriteException(new Exception(string.Format("{0},{1},Exception:{2}", "1111连接启动异常", "hubConnection_Error", exception)));
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       private void HubConnection_StateChanged(StateChange stateChange)
       {
          this.logger.WriteLog(string.Format("1111SignalrClient连接状态发生改变oldState:{0},newState:{1}", stateChange.OldState, stateChange.NewState));
@@ -139,7 +128,6 @@ namespace FBoxDataServer
             this.SignalRMessageEvent(new SignalRArgs(String.Concat("SignalR状态：", urlPrefix, " old：", SignalRStatueConvert.Convert(stateChange.OldState), ",new：", SignalRStatueConvert.Convert(stateChange.NewState))));
          }
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       private void HubConnection_Closed()
       {
          this.logger.WriteLog("1111" + this.mainSignalRUrl + "连接已关闭，重启；");
@@ -149,7 +137,6 @@ namespace FBoxDataServer
             this.StartConnection();
          }
       }
-      [MethodImpl(MethodImplOptions.NoInlining)]
       private void OnStartCompleted(System.Threading.Tasks.Task task)
       {
          // Cleared before any retry so that the StartHubConnection calls below are not rejected as

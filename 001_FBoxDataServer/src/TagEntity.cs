@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace FBoxDataServer
 {
@@ -96,9 +95,7 @@ namespace FBoxDataServer
         {
             // Getters and setters here only read or write the backing field; no validation or
             // change notification happens.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _handlerid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _handlerid = value; }
         }
 
@@ -107,9 +104,7 @@ namespace FBoxDataServer
         /// </summary>
         public long BoxGroupId
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxgroupid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxgroupid = value; }
         }
 
@@ -118,9 +113,7 @@ namespace FBoxDataServer
         /// </summary>
         public string BoxGroupName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxgroupname; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxgroupname = value; }
         }
 
@@ -131,9 +124,7 @@ namespace FBoxDataServer
         {
             // The backing field is spelled _boxreggid; BoxRegId is still one of the fields whose
             // change makes GetUpdateList report the tag.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxreggid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxreggid = value; }
         }
 
@@ -142,9 +133,7 @@ namespace FBoxDataServer
         /// </summary>
         public long BoxUid
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxuid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxuid = value; }
         }
 
@@ -153,9 +142,7 @@ namespace FBoxDataServer
         /// </summary>
         public string BoxName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxname; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxname = value; }
         }
 
@@ -164,9 +151,7 @@ namespace FBoxDataServer
         /// </summary>
         public long MonitorGroupUid
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitorgroupuid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitorgroupuid = value; }
         }
 
@@ -175,9 +160,7 @@ namespace FBoxDataServer
         /// </summary>
         public string MonitorGroupName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitorgroupname; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitorgroupname = value; }
         }
 
@@ -188,9 +171,7 @@ namespace FBoxDataServer
         {
             // Changing MonitorUid makes a tag look like a removal plus an addition to
             // TagEntityHelper rather than an update.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitoruid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitoruid = value; }
         }
 
@@ -201,9 +182,7 @@ namespace FBoxDataServer
         {
             // MonitorName feeds TagName but is not compared in GetUpdateList, so renaming a point
             // is only seen through a changed TagName.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitorname; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitorname = value; }
         }
 
@@ -212,9 +191,7 @@ namespace FBoxDataServer
         /// </summary>
         public string MonitorValue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitorvalue; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitorvalue = value; }
         }
 
@@ -225,9 +202,7 @@ namespace FBoxDataServer
         {
             // The session id is excluded from change detection; GetUpdateList copies it from the
             // new tag onto the old one when other fields differ.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _boxsessionid; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _boxsessionid = value; }
         }
 
@@ -236,9 +211,7 @@ namespace FBoxDataServer
         /// </summary>
         public string Statue
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _statue; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _statue = value; }
         }
 
@@ -249,9 +222,7 @@ namespace FBoxDataServer
         {
             // DataType is not part of change detection, so a type change alone leaves the tag out
             // of the update list.
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _datatype; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _datatype = value; }
         }
 
@@ -260,9 +231,7 @@ namespace FBoxDataServer
         /// </summary>
         public FBoxDataServer.Entity.DMonPermissionType Privilege
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _monitorprivilege; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _monitorprivilege = value; }
         }
 
@@ -271,16 +240,13 @@ namespace FBoxDataServer
         /// </summary>
         public string TagName
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get { return _tagname; }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set { _tagname = value; }
         }
 
         /// <summary>
         /// Output is for logging; HandlerId, value, data type, privilege and TagName are left out.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override string ToString()
         {
             return
@@ -291,7 +257,6 @@ namespace FBoxDataServer
         /// <summary>
         /// 生成WinCC标签命名
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void NofityTagName()
         {
             // Joins four names with '@', for example site "S1", box "B2", group "G3", point "P4"

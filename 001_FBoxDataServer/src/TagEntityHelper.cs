@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace FBoxDataServer
 {
@@ -17,7 +16,6 @@ namespace FBoxDataServer
         /// <param name="updateList">更新的列表</param>
         /// <param name="addList">添加的列表</param>
         /// <param name="deleteList">删除的列表</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void GetDifferentList(List<TagEntity> oldList, List<TagEntity> newList, out List<TagEntity> updateList, out List<TagEntity> addList, out List<TagEntity> deleteList)
         {
             //获取需要更新的标签列表
@@ -38,7 +36,6 @@ namespace FBoxDataServer
         /// <param name="oldList">原始标签列表</param>
         /// <param name="newList">最新的标签列表</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public List<TagEntity> GetUpdateList(List<TagEntity> oldList, List<TagEntity> newList)
         {
             List<TagEntity> updateTags = new List<TagEntity>();
@@ -78,7 +75,6 @@ namespace FBoxDataServer
         /// <param name="oldList">原始标签列表</param>
         /// <param name="newList">最新的标签列表</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public List<TagEntity> GetNewList(List<TagEntity> oldList, List<TagEntity> newList)
         {
 
@@ -108,7 +104,6 @@ namespace FBoxDataServer
         /// <param name="oldList">原始标签列表</param>
         /// <param name="newList">最新的标签列表</param>
         /// <returns></returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public List<TagEntity> GetDeleteList(List<TagEntity> oldList, List<TagEntity> newList)
         {
 

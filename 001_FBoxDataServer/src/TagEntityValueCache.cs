@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-
 namespace FBoxDataServer
 {
     /// <summary>
@@ -19,12 +17,10 @@ namespace FBoxDataServer
 
         public object Value
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _value;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _value = value;
@@ -33,12 +29,10 @@ namespace FBoxDataServer
 
         public ushort Quality
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _quality;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _quality = value;
@@ -47,12 +41,10 @@ namespace FBoxDataServer
 
         public DataType DataType
         {
-            [MethodImpl(MethodImplOptions.NoInlining)]
             get
             {
                 return _datatype;
             }
-            [MethodImpl(MethodImplOptions.NoInlining)]
             set
             {
                 _datatype = value;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.IO;
 using System.Security;
 using System.Text;
@@ -8,7 +7,6 @@ namespace FBoxOpcServer.Helper
 {
 	public class IOHelperEx
 	{
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool Exists(string fileName)
 		{
 			if (fileName == null)
@@ -32,7 +30,6 @@ namespace FBoxOpcServer.Helper
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool CreateDir(string dirName)
 		{
 			if (!Directory.Exists(dirName))
@@ -42,7 +39,6 @@ namespace FBoxOpcServer.Helper
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool CreateFile(string fileName)
 		{
 			if (!File.Exists(fileName))
@@ -54,7 +50,6 @@ namespace FBoxOpcServer.Helper
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string Read(string fileName)
 		{
 			FileStream fileStream = null;
@@ -79,7 +74,6 @@ namespace FBoxOpcServer.Helper
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static string ReadLine(string fileName)
 		{
 			FileStream fileStream = null;
@@ -104,7 +98,6 @@ namespace FBoxOpcServer.Helper
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool Write(string fileName, string content)
 		{
 			FileStream fileStream = new FileStream(fileName, FileMode.Create);
@@ -133,7 +126,6 @@ namespace FBoxOpcServer.Helper
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool WriteLine(string fileName, string content)
 		{
 			// Append creates the file if it is missing and always writes after the existing
@@ -165,7 +157,6 @@ namespace FBoxOpcServer.Helper
 			return result;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool CopyDir(DirectoryInfo fromDir, string toDir)
 		{
 			// The full name of the top folder becomes the root that is cut off every copied file
@@ -173,7 +164,6 @@ namespace FBoxOpcServer.Helper
 			return IOHelperEx.CopyDirTree(fromDir, toDir, fromDir.FullName);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool CopyDir(string fromDir, string toDir)
 		{
 			if (fromDir == null)
@@ -197,7 +187,6 @@ namespace FBoxOpcServer.Helper
 			return IOHelperEx.CopyDir(fromDir2, toDir);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static bool CopyDirTree(DirectoryInfo fromDir, string toDir, string rootDir)
 		{
 			FileInfo[] files = fromDir.GetFiles();
@@ -224,7 +213,6 @@ namespace FBoxOpcServer.Helper
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool DeleteFile(string fileName)
 		{
 			// Returns false when there was nothing to delete.
@@ -236,7 +224,6 @@ namespace FBoxOpcServer.Helper
 			return false;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void DeleteDir(DirectoryInfo dir)
 		{
 			if (dir == null)
@@ -260,7 +247,6 @@ namespace FBoxOpcServer.Helper
 			dir.Delete();
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool DeleteDir(string dir, bool onlyDir)
 		{
 			if (dir == null || dir.Trim() == "")
@@ -288,7 +274,6 @@ namespace FBoxOpcServer.Helper
 			return true;
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool FindFile(string dir, string fileName)
 		{
 			if (dir == null || dir.Trim() == "")
@@ -307,7 +292,6 @@ namespace FBoxOpcServer.Helper
 			return IOHelperEx.FindFile(dir2, fileName);
 		}
 
-		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool FindFile(DirectoryInfo dir, string fileName)
 		{
 			if (File.Exists(dir.FullName + "\\" + fileName))

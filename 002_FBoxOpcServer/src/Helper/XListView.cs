@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace FBoxOpcServer.Helper
@@ -13,7 +12,6 @@ namespace FBoxOpcServer.Helper
     {
         private delegate bool AddGroupDelegate(ListView lsv, object item);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool AddGroupIntoListView(ListView lsv, object item)
 		{
 			if (lsv.InvokeRequired)
@@ -37,7 +35,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool AddItemDelegate(ListView lsv, object item);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool AddItemIntoListView(ListView lsv, object item)
 		{
 			if (lsv.InvokeRequired)
@@ -58,7 +55,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool AlterGroupDelegate(ListView lsv, ListViewGroup item, string header);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool AlterListViewGroup(ListView lsv, ListViewGroup item, string header)
 		{
 			if (lsv.InvokeRequired)
@@ -81,7 +77,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool AlterItemsDelegate(ListView lsv, int index, object item);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool AlterListViewItems(ListView lsv, int index, object item)
 		{
 			if (lsv.InvokeRequired)
@@ -103,7 +98,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool ClearGroupsDelegate(ListView lv);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool ClearListViewGroups(ListView lv)
 		{
 			if (lv.InvokeRequired)
@@ -125,7 +119,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool ClearItemsDelegate(ListView lv);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool ClearListViewItems(ListView lv)
 		{
 			if (lv.InvokeRequired)
@@ -145,7 +138,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate ListViewGroup FindGroupDelegate(ListView lsv, string key);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static ListViewGroup FindGroupByKey(ListView lsv, string key)
 		{
 			IAsyncResult asyncResult = null;
@@ -170,7 +162,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate ListViewItem[] FindItemDelegate(ListView lsv, string key);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static ListViewItem[] FindItemByKey(ListView lsv, string key)
 		{
 			IAsyncResult asyncResult = null;
@@ -192,7 +183,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate ListViewItem GetItemByIndexDelegate(ListView lsv, int index);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static ListViewItem GetListViewItemByIndex(ListView lsv, int index)
 		{
 			IAsyncResult asyncResult = null;
@@ -215,7 +205,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool UpdateItemByKeyDelegate(ListView lsv, string key, int index, string text);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool UpdateItemByKey(ListView lsv, string key, int index, string text)
 		{
 			if (lsv.InvokeRequired)
@@ -255,7 +244,6 @@ namespace FBoxOpcServer.Helper
 
 		private delegate bool UpdateItemByPositionDelegate(ListView lsv, int itemsIndex, int subitemsIndex, string text);
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
 		public static bool UpdateListViewItemByPosition(ListView lsv, int itemsIndex, int subitemsIndex, string text)
 		{
 			if (lsv.InvokeRequired)
