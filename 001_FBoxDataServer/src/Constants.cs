@@ -11,10 +11,9 @@ namespace FBoxDataServer
         /// </summary>
         static Constants()
         {
-            CompanyName = NewLife.Configuration.Config.GetConfig<string>((
-            "Server.CompanyName")); ProductNameWithoutSpace = ("JaltaLin" + ".FBoxDataServer");
-            OpcLogPath = NewLife.Configuration.Config.GetConfig<string>((
-            "Opc.Log.Folder"));
+            CompanyName = NewLife.Configuration.Config.GetConfig<string>("Server.CompanyName");
+            ProductNameWithoutSpace = "JaltaLin" + ".FBoxDataServer";
+            OpcLogPath = NewLife.Configuration.Config.GetConfig<string>("Opc.Log.Folder");
         }
     }
 }

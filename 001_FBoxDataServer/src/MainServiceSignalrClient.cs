@@ -34,7 +34,7 @@ namespace FBoxDataServer
          this.tokenManager = tokenManager;
          // Captured once at construction. Every later GetToken call is passed this first token,
          // not the current one.
-         this.accessToken = (String)tokenManager.AccessToken;
+         this.accessToken = tokenManager.AccessToken;
       }
       public void Initialize()
       {

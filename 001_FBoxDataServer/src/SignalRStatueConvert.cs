@@ -13,7 +13,13 @@ namespace FBoxDataServer
         {
             string res = "";
             switch (connectionState)
-            { case ConnectionState.Connected: { res = ("已连接"); break; } case ConnectionState.Reconnecting: { res = ("重试连接中"); break; } case ConnectionState.Connecting: { res = ("正连接中"); break; } case ConnectionState.Disconnected: { res = ("未连接"); break; } default: { res = ("NOT kown State: "); break; } }
+            {
+                case ConnectionState.Connected: res = "已连接"; break;
+                case ConnectionState.Reconnecting: res = "重试连接中"; break;
+                case ConnectionState.Connecting: res = "正连接中"; break;
+                case ConnectionState.Disconnected: res = "未连接"; break;
+                default: res = "NOT kown State: "; break;
+            }
             return res;
         }
 

@@ -200,8 +200,8 @@ namespace FBoxDataServer
         /// </summary>
         public int BoxCurrentSessionId
         {
-            // The session id is excluded from change detection; GetUpdateList copies it from the
-            // new tag onto the old one when other fields differ.
+            // The session id is excluded from change detection; the tags GetUpdateList returns are
+            // the new ones, which carry it.
             get { return _boxsessionid; }
             set { _boxsessionid = value; }
         }

@@ -82,16 +82,15 @@ namespace FBoxDataServer
 
             foreach (TagEntity t in newList)
             {
-                // The flag is true when no old tag shares this MonitorUid, so true means "new"
-                // despite its name.
-                bool isExist = true;
+                // True when no old tag shares this MonitorUid.
+                bool isNew = true;
                 foreach (TagEntity o in oldList)
                 {
                     // The loop keeps going after a match; the result is the same, only slower.
                     if (o.MonitorUid == t.MonitorUid)
-                        isExist = false;
+                        isNew = false;
                 }
-                if (isExist)
+                if (isNew)
                     newTags.Add(t);
             }
 

@@ -64,8 +64,7 @@ namespace FBoxDataServer
             // forces renewal.
             if (currentToken == null)
             {
-                String token = null;
-                token = AccessToken;
+                String token = AccessToken;
 
                 if (token != null)
                 {
@@ -73,14 +72,11 @@ namespace FBoxDataServer
                 }
             }
            
-            // Monitor.Enter on the same object is re-entrant, so the private token methods can
+            // The lock on the same object is re-entrant, so the private token methods can
             // take this lock again while GetToken already holds it.
             object lockThis = this._sync;//在其他地方需要锁定的时候，就没有必要再用其他地方的变量了
-            bool lockTaken = false;
-            try
+            lock (lockThis)
             {
-                System.Threading.Monitor.Enter(lockThis, ref lockTaken);
-
                 /************
                     * 如果AccessToken不为空，并且currentToken为空，则返回。
                     * 如果AccessToken不为空，并且currentToken不为空，并且currentToken和AccessToken相等，则不返回。
@@ -117,14 +113,14 @@ namespace FBoxDataServer
                         retToken = RefreshAccessToken(sRefreshToken);
                         return retToken;
                     }
-                    catch (RefreshGetTokenException e)
+                    catch (RefreshGetTokenException)
                     {
                         // 如果刷新AccessToken出错可能由于refreshtoken过期或客户端密码被改变，此时使用用户名密码获取Token
                         _credentialProvider.SetLoginType(LoginType.UserLogin);
-                        var dd = (IUserCredential)_credentialProvider.GetUserCredential();
+                        var userCredential = _credentialProvider.GetUserCredential();
                         try
                         {
-                            retToken = GetUserAccessToken(dd.UserName, dd.Password);
+                            retToken = GetUserAccessToken(userCredential.UserName, userCredential.Password);
                             return retToken;
                         }
                         catch (UserPasswordGetTokenException ei)
@@ -152,8 +148,8 @@ namespace FBoxDataServer
                 {
                     // Reached only when the provider holds no refresh token, either null or empty.
                     _credentialProvider.SetLoginType(LoginType.UserLogin);
-                    var cc = (IUserCredential)_credentialProvider.GetUserCredential();
-                    retToken = GetUserAccessToken(cc.UserName, cc.Password);
+                    var userCredential = _credentialProvider.GetUserCredential();
+                    retToken = GetUserAccessToken(userCredential.UserName, userCredential.Password);
                     return retToken;
                 }
                 catch (UserPasswordGetTokenException eii)
@@ -167,11 +163,6 @@ namespace FBoxDataServer
                     throw new LoginFailedException("用户名密码无效");
                 }
             }
-            finally
-            {
-                if (lockTaken)
-                    System.Threading.Monitor.Exit(lockThis);
-            }
         }
 
 
@@ -184,11 +175,8 @@ namespace FBoxDataServer
             // Only the persisted refresh token is cleared; AccessToken stays cached, so
             // GetToken(null) keeps returning it until a caller passes it back as rejected.
             object lockThis = this._sync;
-            bool lockTaken = false;
-            try
+            lock (lockThis)
             {
-                System.Threading.Monitor.Enter(lockThis, ref lockTaken);
-
                 try
                 {
                     _credentialProvider.SetRefreshToken(null);
@@ -199,11 +187,6 @@ namespace FBoxDataServer
                     _logger.WriteLog($"Error461.{e}");
                     throw new Exception("清除Token出错");
                 }
-            }
-            finally
-            {
-                if (lockTaken)
-                    System.Threading.Monitor.Exit(lockThis);
             }
 
         }
@@ -219,11 +202,8 @@ namespace FBoxDataServer
         {
 
             object lockThis = this._sync;
-            bool lockTaken = false;
-            try
+            lock (lockThis)
             {
-                System.Threading.Monitor.Enter(lockThis, ref lockTaken);
-
                 try
                 {
                     // The user name, password and requested scopes are sent in a password-grant
@@ -253,11 +233,6 @@ namespace FBoxDataServer
                     }
                 }
             }
-            finally
-            {
-                if (lockTaken)
-                    System.Threading.Monitor.Exit(lockThis);
-            }
 
         }
 
@@ -270,11 +245,8 @@ namespace FBoxDataServer
         {
 
             object lockThis = this._sync;
-            bool lockTaken = false;
-            try
+            lock (lockThis)
             {
-                System.Threading.Monitor.Enter(lockThis, ref lockTaken);
-
                 try
                 {
                     // The server may rotate the refresh token, so the one returned replaces the
@@ -301,11 +273,6 @@ namespace FBoxDataServer
 
                 // Reached only when the request succeeded, since every catch path throws.
                 return AccessToken;
-            }
-            finally
-            {
-                if (lockTaken)
-                    System.Threading.Monitor.Exit(lockThis);
             }
 
 

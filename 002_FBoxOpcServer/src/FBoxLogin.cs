@@ -268,7 +268,7 @@ namespace FBoxOpcServer
 
         private void FBoxLogin_Closing(object sender, CancelEventArgs e)
         {
-            if (this.loggedIn == true) { return; }
+            if (this.loggedIn) { return; }
             Application.ExitThread();
             Application.Exit();
         }
@@ -337,13 +337,13 @@ namespace FBoxOpcServer
             message = "";
             if (this.userNameComboBox.Text.IsNullOrEmpty())
             {
-                message = (string)"vwasWWCJSk2qYAQegyQ";
+                message = "vwasWWCJSk2qYAQegyQ";
                 return false;
             }
 
             if (this.passwordTextBox.Text.IsNullOrEmpty())
             {
-                message = ("VlHMcgZYscZM0rPK9Qq");
+                message = "VlHMcgZYscZM0rPK9Qq";
                 return false;
             }
             return true;
@@ -351,7 +351,7 @@ namespace FBoxOpcServer
 
         private void LoginButton_Click(object sender, System.EventArgs e)
         {
-            if (!(this.ValidateInput(out string text)))
+            if (!this.ValidateInput(out string text))
             {
                 MessageBoxUtil.ShowMessageBoxInfo(text);
                 return;
@@ -381,8 +381,8 @@ namespace FBoxOpcServer
                     this.userInfos.Add(userInfo.UserName, userInfo);
                     binaryFormatter.Serialize(fileStream, this.userInfos);
                 }
-                this.registerHelper.WriteRegistry((string)"GeMjoE2VJ2mqT8KK2gK", (string)"ncGD2sRuNBYg6Pd0KXl", this.userNameComboBox.Text);
-                this.registerHelper.WriteRegistry((string)"GeMjoE2VJ2mqT8KK2gK", (string)"g68nAteyz9fuid0SaQ5", userInfo.Password);
+                this.registerHelper.WriteRegistry("GeMjoE2VJ2mqT8KK2gK", "ncGD2sRuNBYg6Pd0KXl", this.userNameComboBox.Text);
+                this.registerHelper.WriteRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5", userInfo.Password);
                 this.LoginStatueEvent?.Invoke(this.tokenManager, this.credentialProvider);
                 this.loggedIn = true;
                 this.DialogResult = DialogResult.OK;
@@ -393,7 +393,7 @@ namespace FBoxOpcServer
             }
             catch (System.Exception)
             {
-                MessageBoxUtil.ShowMessageBoxInfo((string)"ui_login_failed");
+                MessageBoxUtil.ShowMessageBoxInfo("ui_login_failed");
             }
         }
 

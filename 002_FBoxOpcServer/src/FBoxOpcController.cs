@@ -131,9 +131,9 @@ namespace FBoxOpcServer
 
         [SecurityCritical]
         [HandleProcessCorruptedStateExceptions]
-        private void UpdateOpcTag(object e)
+        private void UpdateOpcTag(object state)
         {
-            var tuple = (Tuple<uint, DataType, object, ushort>) e;
+            var tuple = (Tuple<uint, DataType, object, ushort>) state;
             try
             {
                 WtOpCsvrManager.UpdateTag(tuple.Item1, tuple.Item3, tuple.Item4);
@@ -164,12 +164,10 @@ namespace FBoxOpcServer
             this.tokenManager = tokenManager;
             boxProcessHelper = new BoxProcessHelper();
 
-            var workThread = new Thread(DealRefreshTag) {IsBackground = true};
-            _workThread = workThread;
+            _workThread = new Thread(DealRefreshTag) {IsBackground = true};
             _workThread.Start();
 
-            var scanThread = new Thread(ScanTank) { IsBackground = true };
-            _scanThread = scanThread;
+            _scanThread = new Thread(ScanTank) { IsBackground = true };
             _scanThread.Start();
 
             semaphoreSlim = new SemaphoreSlim(MaxSemaphoreCount);
@@ -553,7 +551,7 @@ namespace FBoxOpcServer
                                     foreach (var dMonGroupDto in res)
                                     {
                                         var dMonGroupUid = dMonGroupDto.Id;
-                                        var dMonName = (string)dMonGroupDto.Name;
+                                        var dMonName = dMonGroupDto.Name;
 
                                         //创建一个数据采集组
                                         fBoxCacheManager.AddOrUpdateDMonGroupEntity(
@@ -570,7 +568,7 @@ namespace FBoxOpcServer
                                             foreach (var monitor in dMonGroupDto.DMonEntries)
                                             {
                                                 var monitorUid = monitor.Uid;
-                                                var monitorName = (string)monitor.Name;
+                                                var monitorName = monitor.Name;
                                                 TagEntity tagEntity;
 
                                                 fBoxCacheManager.AddOrUpdateDMonDefEntity(

@@ -13,14 +13,14 @@ namespace FBoxOpcServer
 {
     public partial class FrmConfig : Form
     {
-        readonly OpcUserCredentialEventArgs _e;
+        readonly OpcUserCredentialEventArgs _credentialArgs;
         readonly LogManager _logMgr = new LogManager();
         readonly RegisterHelper _regHelper = new RegisterHelper();
         readonly string _taskName = NewLife.Configuration.Config.GetConfig<string>("TaskName");
         string _regexIp;
         public FrmConfig(OpcUserCredentialEventArgs args)
         {
-            _e = args;
+            _credentialArgs = args;
             this._regexIp = "(([1-9]?\\d|1\\d\\d|2[0-4]\\d|25[0-5])\\.)(([1-9]?\\d|1\\d\\d|2[0-4]\\d|25[0-5])\\.){2}([1-9]?\\d|1\\d\\d|2[0-4]\\d|25[0-5])";
 
             InitializeComponent();
@@ -37,7 +37,7 @@ namespace FBoxOpcServer
             // Load runs after InitEvent has subscribed the radio handlers, so checking a radio
             // button here also fires its CheckedChanged. A stored "Startup" re-registers the
             // scheduled task, and "NotStartup" deletes it again.
-            this.Load += (e, o) =>
+            this.Load += (sender, args) =>
             {
                 var startupMode = this._regHelper.ReadRegistry("Installer", "StartupMode");
                 // A missing or empty value is written back as "NotStartup", but neither radio
@@ -58,7 +58,7 @@ namespace FBoxOpcServer
                 this.txtPort.Text = httpIp;
             };
 
-            this.rbNotBootStart.CheckedChanged += (e, o) =>
+            this.rbNotBootStart.CheckedChanged += (sender, args) =>
             {
                 if (this.rbNotBootStart.Checked)
                 {
@@ -82,7 +82,7 @@ namespace FBoxOpcServer
                     }
                 }
             };
-            this.btnSave.Click += (e, o) =>
+            this.btnSave.Click += (sender, args) =>
             {
                 var regexIp = new Regex(this._regexIp, RegexOptions.None);
                 if (this.tURL.Text == "")
@@ -130,7 +130,7 @@ namespace FBoxOpcServer
 
             };
 
-            this.rbBootStart.CheckedChanged += (e, o) =>
+            this.rbBootStart.CheckedChanged += (sender, args) =>
             {
                 if (this.rbBootStart.Checked)
                 {
@@ -176,8 +176,8 @@ namespace FBoxOpcServer
                             this._regHelper.WriteRegistry("Installer", "StartupMode", "Startup");
                             // The registry values are written only after the task has been
                             // registered.
-                            this._regHelper.WriteRegistry("Installer", "InstallPath", this._e.UserName);
-                            this._regHelper.WriteRegistry("Installer", "InstallMachineName", UserInfo.Protect(this._e.Password));
+                            this._regHelper.WriteRegistry("Installer", "InstallPath", this._credentialArgs.UserName);
+                            this._regHelper.WriteRegistry("Installer", "InstallMachineName", UserInfo.Protect(this._credentialArgs.Password));
                         }
                     }
                     catch (Exception ex)

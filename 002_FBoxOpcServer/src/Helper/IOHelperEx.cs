@@ -108,7 +108,7 @@ namespace FBoxOpcServer.Helper
 				{
 					if (!fileStream.CanWrite)
 					{
-						throw new SecurityException("Cannot write file:" + fileName + "");
+						throw new SecurityException("Cannot write file:" + fileName);
 					}
 					// UTF-8, the encoding Read and ReadLine read with.
 					byte[] bytes = Encoding.UTF8.GetBytes(content);
@@ -138,7 +138,7 @@ namespace FBoxOpcServer.Helper
 				{
 					if (!fileStream.CanWrite)
 					{
-						throw new SecurityException("Cannot write file:" + fileName + "");
+						throw new SecurityException("Cannot write file:" + fileName);
 					}
 					StreamWriter streamWriter = new StreamWriter(fileStream);
 					streamWriter.WriteLine(content);
@@ -183,8 +183,7 @@ namespace FBoxOpcServer.Helper
 			{
 				throw new IOException("源目录:" + fromDir + "不存在");
 			}
-			DirectoryInfo fromDir2 = new DirectoryInfo(fromDir);
-			return IOHelperEx.CopyDir(fromDir2, toDir);
+			return IOHelperEx.CopyDir(new DirectoryInfo(fromDir), toDir);
 		}
 
 		private static bool CopyDirTree(DirectoryInfo fromDir, string toDir, string rootDir)
@@ -235,14 +234,12 @@ namespace FBoxOpcServer.Helper
 			DirectoryInfo[] directories = dir.GetDirectories();
 			for (int i = 0; i < directories.Length; i++)
 			{
-				DirectoryInfo dir2 = directories[i];
-				IOHelperEx.DeleteDir(dir2);
+				IOHelperEx.DeleteDir(directories[i]);
 			}
 			FileInfo[] files = dir.GetFiles();
 			for (int i = 0; i < files.Length; i++)
 			{
-				FileInfo fileInfo = files[i];
-				IOHelperEx.DeleteFile(fileInfo.FullName);
+				IOHelperEx.DeleteFile(files[i].FullName);
 			}
 			dir.Delete();
 		}
@@ -288,8 +285,7 @@ namespace FBoxOpcServer.Helper
 			{
 				return false;
 			}
-			DirectoryInfo dir2 = new DirectoryInfo(dir);
-			return IOHelperEx.FindFile(dir2, fileName);
+			return IOHelperEx.FindFile(new DirectoryInfo(dir), fileName);
 		}
 
 		public static bool FindFile(DirectoryInfo dir, string fileName)

@@ -83,7 +83,7 @@ namespace FBoxOpcServer.Helper
         {
           // Group and owner are set to Administrators and inheritance is re-enabled before writing,
           // so the write needs rights to change the key's security.
-          System.Security.AccessControl.RegistrySecurity rs = (System.Security.AccessControl.RegistrySecurity)regKey.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
+          System.Security.AccessControl.RegistrySecurity rs = regKey.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
           rs.SetGroup(new System.Security.Principal.NTAccount("Administrators"));
           rs.SetOwner(new System.Security.Principal.NTAccount("Administrators"));
           rs.SetAccessRuleProtection(false, false);

@@ -65,8 +65,8 @@ namespace FBoxOpcServer.Helper
 			{
 				// IndexOf gives -1 for a group that is not in this list. The indexer then throws,
 				// and the exception reaches the caller.
-				int num = lsv.Groups.IndexOf(item);
-				lsv.Groups[num].Header = header;
+				int groupIndex = lsv.Groups.IndexOf(item);
+				lsv.Groups[groupIndex].Header = header;
 				return true;
 			}
 			catch (Exception ex)
@@ -213,27 +213,27 @@ namespace FBoxOpcServer.Helper
 			}
 			try
 			{
-				// If no row has the key, the array is empty. Reading array[0] then throws, and the
-				// catch returns false.
-				ListViewItem[] array = lsv.Items.Find(key, searchAllSubItems: false);
-				int num = 0;
+				// If no row has the key, the array is empty. Reading foundItems[0] then throws, and
+				// the catch returns false.
+				ListViewItem[] foundItems = lsv.Items.Find(key, searchAllSubItems: false);
+				int itemIndex = 0;
 				while (true)
 				{
 					// If the found row is not in Items, the loop ends here and reports true,
 					// though no cell changed.
-					if (num >= lsv.Items.Count)
+					if (itemIndex >= lsv.Items.Count)
 					{
 						return true;
 					}
 					// Only the first row with the key is updated. Rows are compared by reference.
-					if (array[0] == lsv.Items[num])
+					if (foundItems[0] == lsv.Items[itemIndex])
 					{
 						break;
 					}
-					num++;
+					itemIndex++;
 				}
 				// An index outside SubItems throws, and the catch returns false.
-				lsv.Items[num].SubItems[index].Text = text;
+				lsv.Items[itemIndex].SubItems[index].Text = text;
 				return true;
 			}
 			catch (Exception)

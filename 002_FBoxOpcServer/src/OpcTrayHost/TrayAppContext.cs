@@ -38,12 +38,12 @@ namespace OpcTrayHost
         /// </summary>
         private readonly string eventLabel = AppSettingsHelper.GetString("EventLab");
 
-        public TrayAppContext(bool e)
+        public TrayAppContext(bool autoStart)
         {
             // A new GUID per process gives each running instance its own client id, shared by the
             // credential provider, the token manager and the controller.
             this.clientId = "datasrvlife-" + Guid.NewGuid();
-            this.autoStart = e;
+            this.autoStart = autoStart;
             // The icon must exist before any notification, because ShowNotification writes to
             // trayIcon.
             this.InitializeTrayIcon();
@@ -53,18 +53,18 @@ namespace OpcTrayHost
             this.trayIcon.Visible = true;
             // Auto-start signs in with the values stored in the registry. Otherwise the login
             // dialog collects them.
-            if (e)
+            if (autoStart)
             {
-                int num = 0;
+                int attempts = 0;
                 string username = this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "ncGD2sRuNBYg6Pd0KXl");
                 string password = UserInfo.Unprotect(this.registryHelper.ReadRegistry("GeMjoE2VJ2mqT8KK2gK", "g68nAteyz9fuid0SaQ5"));
                 this.credentialProvider = new DefaultCredentialProvider(this.clientId, username, password);
                 this.tokenManager = new TokenManager(this.credentialProvider);
                 // At most 8 attempts. Each waits 5000 ms before trying, so a total failure blocks
                 // this constructor for about 40 seconds before the message loop starts.
-                while (num < 8)
+                while (attempts < 8)
                 {
-                    Thread.Sleep(0x1388);
+                    Thread.Sleep(5000);
                     try
                     {
                         // Only the exception matters here. If the token cannot be fetched, the
@@ -81,8 +81,8 @@ namespace OpcTrayHost
                     }
                     catch (Exception exception)
                     {
-                        num++;
-                        this.logManager.WriteLog(string.Format("{0},第{1}次重试,异常信息{2}", "无法获取正确的令牌", num, exception));
+                        attempts++;
+                        this.logManager.WriteLog(string.Format("{0},第{1}次重试,异常信息{2}", "无法获取正确的令牌", attempts, exception));
                         this.isStarted = false;
                     }
                 }
@@ -92,7 +92,7 @@ namespace OpcTrayHost
                 FBoxLogin login = new FBoxLogin(this.credentialArgs, this.clientId);
                 // Subscribe before ShowDialog. The callback is the only place tokenManager and
                 // credentialProvider are set on this path, and the controller below reads them.
-                login.LoginStatueEvent = (Action<TokenManager, ICredentialProvider>)Delegate.Combine(login.LoginStatueEvent, new Action<TokenManager, ICredentialProvider>(this.OnLoginStatus));
+                login.LoginStatueEvent += this.OnLoginStatus;
                 // When the dialog is cancelled, the icon stays visible with isStarted false.
                 // Double-clicking it then reports the not-started message.
                 if (login.ShowDialog() != DialogResult.OK)
@@ -111,15 +111,15 @@ namespace OpcTrayHost
         /// Every message, including controller messages, appears as a balloon titled with the
         /// configured event label. The 5000 ms value is the requested display time.
         /// </summary>
-        private void ShowNotification(string e)
+        private void ShowNotification(string message)
         {
             this.trayIcon.Visible = true;
-            this.trayIcon.BalloonTipText = e;
+            this.trayIcon.BalloonTipText = message;
             this.trayIcon.BalloonTipTitle = this.eventLabel;
-            this.trayIcon.ShowBalloonTip(0x1388);
+            this.trayIcon.ShowBalloonTip(5000);
         }
 
-        private void OnTrayIconDoubleClick(object e, EventArgs o)
+        private void OnTrayIconDoubleClick(object sender, EventArgs e)
         {
             // When not started, this skips querying the server's client count and shows the
             // not-started notice instead.
@@ -161,18 +161,18 @@ namespace OpcTrayHost
             this.trayMenu.SuspendLayout();
             this.trayMenu.Items.AddRange(new ToolStripItem[] { this.boxInfoMenuItem, this.aboutMenuItem, this.configMenuItem, this.exitMenuItem });
             this.trayMenu.Name = "trayMenu";
-            this.trayMenu.Size = new Size(0x99, 0x46);
+            this.trayMenu.Size = new Size(153, 70);
             this.boxInfoMenuItem.Name = "boxInfoMenuItem";
-            this.boxInfoMenuItem.Size = new Size(0x98, 0x16);
+            this.boxInfoMenuItem.Size = new Size(152, 22);
             this.boxInfoMenuItem.Text = "盒子信息";
             this.exitMenuItem.Name = "exitMenuItem";
-            this.exitMenuItem.Size = new Size(0x98, 0x16);
+            this.exitMenuItem.Size = new Size(152, 22);
             this.exitMenuItem.Text = "关闭服务";
             this.configMenuItem.Name = "configMenuItem";
-            this.configMenuItem.Size = new Size(0x98, 0x16);
+            this.configMenuItem.Size = new Size(152, 22);
             this.configMenuItem.Text = "配置任务";
             this.aboutMenuItem.Name = "aboutMenuItem";
-            this.aboutMenuItem.Size = new Size(0x98, 0x16);
+            this.aboutMenuItem.Size = new Size(152, 22);
             this.aboutMenuItem.Text = "帮助信息";
             this.boxInfoMenuItem.Click += new EventHandler(this.OnBoxInfoClick);
             this.exitMenuItem.Click += new EventHandler(this.OnExitClick);
@@ -182,7 +182,7 @@ namespace OpcTrayHost
             this.trayIcon.ContextMenuStrip = this.trayMenu;
         }
 
-        private void OnExitClick(object e, EventArgs o)
+        private void OnExitClick(object sender, EventArgs e)
         {
             // Button2 (No) is the default, so pressing Enter does not shut the server down.
             if (MessageBox.Show("确定要关闭服务吗？", "提示", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.Yes)
@@ -191,38 +191,38 @@ namespace OpcTrayHost
             }
             // The server is uninitialised first and disconnect requested second. The result is
             // only logged, and the application exits even when shutdown fails.
-            bool flag = WtOpCsvrManager.UninitWTOPCsvr();
+            bool uninitialized = WtOpCsvrManager.UninitWTOPCsvr();
             WtOpCsvrManager.RequestDisconnect();
-            this.logManager.WriteLog(flag ? "关闭OPCSERVER成功" : "关闭失败");
+            this.logManager.WriteLog(uninitialized ? "关闭OPCSERVER成功" : "关闭失败");
             Application.Exit();
         }
 
-        private void OnConfigClick(object e, EventArgs o)
+        private void OnConfigClick(object sender, EventArgs e)
         {
             new FrmConfig(this.credentialArgs).ShowDialog();
         }
 
-        private void OnAboutClick(object e, EventArgs o)
+        private void OnAboutClick(object sender, EventArgs e)
         {
             new AboutForm().ShowDialog();
         }
 
-        private void OnBoxInfoClick(object e, EventArgs o)
+        private void OnBoxInfoClick(object sender, EventArgs e)
         {
             // Non-modal, unlike the config and about dialogs, so several box-info windows can be
             // open at once.
             new FrmBoxInfo().Show();
         }
 
-        private void OnControllerMessage(object e, CustomerMessage o)
+        private void OnControllerMessage(object sender, CustomerMessage message)
         {
-            this.ShowNotification(o.Message);
+            this.ShowNotification(message.Message);
         }
 
-        private void OnLoginStatus(TokenManager e, ICredentialProvider o)
+        private void OnLoginStatus(TokenManager tokenManager, ICredentialProvider credentialProvider)
         {
-            this.tokenManager = e;
-            this.credentialProvider = o;
+            this.tokenManager = tokenManager;
+            this.credentialProvider = credentialProvider;
         }
     }
 }
