@@ -44,7 +44,7 @@ namespace FBoxOpcServer
             public Task Task { get; set; }
         }
 
-        private WtOpCsvrManager.WriteNotificationDelegate tagCreateDelegate;
+        private WtOpCsvrManager.WriteNotificationDelegate writeNotificationDelegate;
         private WtOpCsvrManager.ItemRemovedDelegate drop;
         private WtOpCsvrManager.DisconnectDelegate closeEvent;
         private WtOpCsvrManager.ErrorCallbackDelegate errorCallback;
@@ -195,13 +195,13 @@ namespace FBoxOpcServer
             // The delegates are kept in fields, not passed as method groups. The native OPC layer
             // holds on to them, and a delegate with no managed reference could be collected while
             // native code still calls it.
-            tagCreateDelegate = WriteNotificationCallback;
+            writeNotificationDelegate = WriteNotificationCallback;
             drop = ItemRemovedCallback;
             closeEvent = RpcConnectOnShutdown;
             errorCallback = OpcErrorCallback;
             deviceRead = OnDeviceRead;
 
-            WtOpCsvrManager.EnableWriteNotification(tagCreateDelegate, true);
+            WtOpCsvrManager.EnableWriteNotification(writeNotificationDelegate, true);
             WtOpCsvrManager.EnableItemRemovalNotification(drop);
             WtOpCsvrManager.EnableDisconnectNotification(closeEvent);
             WtOpCsvrManager.EnableErrorCallback(errorCallback);
